@@ -1,0 +1,555 @@
+using System;
+using System.Collections.Generic;
+using System.Net.Mail;
+using System.Net.Sockets;
+using System.IO;
+using System.Windows.Forms;
+using System.Text.RegularExpressions;
+
+public class PopMail
+{
+  public static string CRLF = "\r\n";
+  public static string PCRLF = "." + CRLF;
+
+	public class Mime
+	{
+		public static string QuotedPrintableDecode(string input)
+		{
+			string pattern = "=[0-9A-Z]{2}";
+			Regex re = new Regex(pattern, RegexOptions.Multiline);
+			foreach (Match m in re.Matches(input))
+			{
+				char x = Convert.ToChar(Convert.ToInt32(m.Groups[0].Value.Substring(1), 16));
+				input = input.Replace(m.Groups[0].Value, x.ToString());
+			}
+			return input.Replace("=" + CRLF, "");
+		}
+
+		public static byte[] Base64Decode(string input)
+		{
+			return Convert.FromBase64String(input);
+		}
+
+		public static void Save(string body, string encoding, string path)
+		{
+			if (encoding == "quoted-printable")
+				File.WriteAllText(path, QuotedPrintableDecode(body));
+			else if (encoding == "base64")
+				File.WriteAllBytes(path, Base64Decode(body));
+			else
+				throw new Exception("Unknown encoding of message");
+		}
+	}
+
+  public class Attach
+  {
+    public string FileName = "";
+    public string Text = "";
+    public string Path = "";
+
+    private void writeFile(string fileName, string fileContent)
+    {
+        try
+        {
+            string filePath = fileName;
+            byte[] bytes = Convert.FromBase64String(fileContent);
+
+            FileStream fileStream = new FileStream(filePath, FileMode.CreateNew);
+
+            fileStream.Write(bytes, 0, bytes.Length);
+
+            fileStream.Close();
+        }
+        catch (Exception)
+        {
+        }
+
+
+
+    }
+
+
+    public void Save(string folder)
+    {
+			string name = this.FileName.Substring(this.FileName.LastIndexOfAny(new char[] { '\\', '/' }) + 1);
+			Path = folder + @"\" + name;
+      writeFile(Path, this.Text);
+		}
+	}
+
+	public class Answer
+	{
+		public static string Ok = "+OK";
+		public static string Err = "-ERR";
+		public bool Parsed = false;
+		public string Subject = "";
+		public string UID = "";
+		public string Text = "";
+		public List<Attach> Attachments = new List<Attach>();
+		public string Status = "";
+		public ContentItem Content;
+		
+		
+		protected virtual void Parse()
+		{
+			ParseAttachments();
+		}
+
+    private string parseValue(string responseBody, string prefix, string posix, bool include1)
+    {
+			string res;
+			string useprefix = prefix;
+      int start = responseBody.IndexOf(useprefix);
+      if (start < 0)
+      {
+        useprefix = prefix.Replace(CRLF, "");
+        start = responseBody.IndexOf(useprefix);
+      }
+			if (start < 0)
+			{
+				useprefix = prefix.Replace("attachment; filename=", "attachment;filename=");
+				start = responseBody.IndexOf(useprefix);
+			}
+			if (start < 0)
+			{
+				useprefix = prefix.Replace(CRLF, "").Replace("attachment; filename=", "attachment;filename=");
+				start = responseBody.IndexOf(useprefix);
+			}
+      if (start >= 0)
+      {
+				prefix = useprefix;
+        if (include1)
+          res = responseBody.Substring(start);
+        else
+          res = responseBody.Substring(start + prefix.Length);
+
+        if (!posix.Equals(""))
+          res = res.Substring(0, res.IndexOf(posix));
+				
+        return res.Trim();
+      }
+      else
+        throw new Exception("Value '" + prefix + "' not found");
+    }
+
+    private void ParseAttachments()
+    {
+      Attachments = new List< Attach>();
+
+      string pattern = @"\bfilename=\""(.*)\b";
+      Regex re = new Regex(pattern);
+      foreach (Match m in re.Matches(Text))
+      {
+        Attach a = new Attach();
+        a.FileName = m.Groups[1].Value;
+        string prefix = "Content-Disposition: attachment;" + CRLF + " filename=\"" + a.FileName + "\"";
+				a.Text = parseValue(Text, prefix, "--", true);
+				int ii=a.Text.IndexOf(CRLF + CRLF);
+				if (ii>=0)
+					a.Text=a.Text.Substring(ii + CRLF.Length * 2);
+        Attachments.Add(a);
+      }
+      
+		}
+
+
+		public virtual void Create(string t)
+		{
+			Text = t;
+			if (t != null)
+			{
+				if (t.StartsWith(Answer.Ok))
+					Status = Answer.Ok;
+				else if (t.StartsWith(Answer.Err))
+					Status = Answer.Err;
+				Parse();
+			}
+
+		}
+
+		public virtual void Create(List<string> t)
+		{
+			Create(string.Join(PopMail.CRLF, t.ToArray()));
+		}
+
+	}
+
+	public class StatAnswer : Answer
+	{
+		public int Count = 0;
+		public int Size = 0;
+
+		protected override void Parse()
+		{
+			string[] pats = Text.Split(new char[] { ' ' });
+			if (pats.Length > 2)
+			{
+				Count = Convert.ToInt32(pats[1]);
+				Size = Convert.ToInt32(pats[2]);
+			}
+		}
+	}
+
+	public class Command
+	{
+		public string Key = "";
+		public List<string> Params = new List<string>();
+
+		public Command(string key, string param)
+		{
+			Key = key;
+			if (param != null && param.Length > 0)
+				Params.Add(param);
+		}
+		public Command(string key, string[] param)
+		{
+			Key = key;
+			Params.AddRange(param);
+		}
+
+		public void Send(NetworkStream stream, StreamReader reader, Answer ans)
+		{
+			string cmdline = (Key + " " + String.Join(" ", Params.ToArray())).Trim() + CRLF;
+			Byte[] data = System.Text.Encoding.ASCII.GetBytes(cmdline.ToCharArray());
+			stream.Write(data, 0, data.Length);
+			Read(reader, ans);
+		}
+
+		protected virtual void Read(StreamReader r, Answer ans)
+		{
+			List<string> response = new List<string>();
+			string line = r.ReadLine();
+			ans.Create(line);
+		}
+	}
+
+	public class Retrieve : Command
+	{
+		public Retrieve(int num)
+			: base("RETR", num.ToString())
+		{
+		}
+
+		protected override void Read(StreamReader r, Answer ans)
+		{
+			List<string> response = new List<string>();
+			string line = r.ReadLine();
+			if (line[0] != '-')
+			{
+				while (line != ".")
+				{
+					response.Add(line);
+					line = r.ReadLine();
+				}
+			}
+			ans.Create(response);
+		}
+	}
+
+
+  private List<string> logs_ = new List<string>();
+	public TcpClient Server;
+  public NetworkStream NetStrm;
+  public StreamReader RdStrm;
+	public string Data;
+	public byte[] szData;
+	public ListBox Log = null;
+  bool connected_ = false;
+
+
+  public void AddLog(string s)
+  {
+    logs_.Add(s);
+    if (Log != null)
+      Log.Items.Add(s);
+  }
+
+  public void ClearLog()
+  {
+    logs_.Clear();
+    if (Log != null)
+      Log.Items.Clear();
+  }
+
+
+  public PopMail.StatAnswer Stat()
+  {
+    PopMail.Command stat = new PopMail.Command("STAT", "");
+    PopMail.StatAnswer ans = new PopMail.StatAnswer();
+    stat.Send(NetStrm, RdStrm, ans);
+    AddLog(ans.Text);
+    return ans;
+  }
+
+
+  public PopMail.StatAnswer Connect(string server, string user, string password)
+  {
+    if (connected_)
+      return null;
+    
+    Server = new TcpClient(server, 110);
+
+    ClearLog();
+		
+		try
+		{
+			NetStrm = Server.GetStream();
+			RdStrm = new StreamReader(Server.GetStream());
+			AddLog(RdStrm.ReadLine());
+
+			PopMail.Command cmd = new PopMail.Command("USER", user);
+			PopMail.Answer ans = new PopMail.Answer();
+			cmd.Send(NetStrm, RdStrm, ans);
+			AddLog(ans.Text);
+
+			cmd = new PopMail.Command("PASS", password);
+			ans = new PopMail.Answer();
+			cmd.Send(NetStrm, RdStrm, ans);
+			AddLog(ans.Text);
+
+			PopMail.StatAnswer sans = Stat();
+			AddLog(sans.Text);
+			connected_ = true;
+			return sans;
+
+		}
+		catch (InvalidOperationException ex)
+		{
+			AddLog("Error: " + ex.ToString());
+		}
+		return null;
+	}
+
+	public void Save(List<PopMail.Answer> res, string folder)
+	{
+		int i = 0;
+		string prefix = DTime.ToTimeUID(DTime.Today);
+
+		string dir = @"c:\tmpmanifest\";
+		if (!Directory.Exists(dir))
+			Directory.CreateDirectory(dir);
+
+		if (!Directory.Exists(folder + @"\"))
+			Directory.CreateDirectory(folder + @"\");
+		
+		foreach (PopMail.Answer a in res)
+		{
+			File.WriteAllText(dir + @"\" + prefix + "_" + i.ToString() + ".dat", a.Text);
+			if (a.Attachments.Count>0)
+			{
+				if (!Directory.Exists(dir + @"\" + prefix))
+					Directory.CreateDirectory(dir + @"\" + prefix);
+				if (!Directory.Exists(folder + @"\" + prefix))
+					Directory.CreateDirectory(folder + @"\" + prefix);
+
+				foreach (PopMail.Attach at in a.Attachments)
+				{
+					at.Save(dir + @"\" + prefix);
+					at.Save(folder + @"\" + prefix);
+				}
+			}
+			i++;
+		}
+	}
+
+
+  public List<PopMail.Answer> RetrieveMessages(StatAnswer sans)
+  {
+		List<string> empty = new List<string>();
+		return RetrieveMessages(sans, ref empty);
+	}
+	
+
+	public List<PopMail.Answer> RetrieveMessages(StatAnswer sans, ref List<string> delete)
+  {
+    List<PopMail.Answer> bodies = new List<PopMail.Answer>();
+    try
+    {
+      for (int i = 0; i < sans.Count; i++)
+      {
+        PopMail.Retrieve receive = new PopMail.Retrieve(i + 1);
+        PopMail.Answer ans = new PopMail.Answer();
+        receive.Send(NetStrm, RdStrm, ans);
+
+        AddLog(ans.Text);
+        if (ans.Status == PopMail.Answer.Ok)
+        {
+					ans.Content = new ContentItem(ans.Text);
+					string msgid = ans.Content.MessageId;
+					if (msgid.Length > 0 && delete.Contains(msgid))
+					{
+						PopMail.Command delcmd = new PopMail.Command("DELE", (i+1).ToString());
+						ans = new PopMail.Answer();
+						delcmd.Send(NetStrm, RdStrm, ans);
+						AddLog(ans.Text);
+						delete.Remove(msgid);
+					}
+					else
+						bodies.Add(ans);
+				}
+      }
+    }
+    catch (InvalidOperationException ex)
+    {
+      AddLog("Error: " + ex.ToString());
+    }
+    return bodies;
+  }
+
+  public void Disconnect()
+  {
+    PopMail.Command quit = new PopMail.Command("QUIT", "");
+    PopMail.Answer ans = new PopMail.Answer();
+    quit.Send(NetStrm, RdStrm, ans);
+    AddLog(ans.Text);
+    NetStrm.Close();
+    RdStrm.Close();
+    connected_ = false;
+  }
+
+	public class ContentItem
+	{
+		public enum ContentTypes
+		{
+			None,
+			MultipartMixed,
+			TextPlain,
+			Attachment
+		}
+		public ContentTypes ContentType = ContentTypes.None;
+
+		string ctype = "";
+		string ctype_charset = "";
+		string ctype_boundary = "";
+		string ctype_name = "";
+		public string ctencoding = "";
+
+		string cdisp = "";
+		public string cdisp_filename = "";
+
+		public List<ContentItem> Children = new List<ContentItem>();
+
+		string text_ = "";
+		public string Body = "";
+		public string MessageId = "";
+		public string Subject = "";
+		public string From="";
+
+		public ContentItem(string text)
+		{
+			text_ = text;
+			int start = 0;
+			int pos_emp = text.IndexOf(PopMail.CRLF+PopMail.CRLF, start);
+			
+			if (pos_emp > 0)
+			{
+				string header = text.Substring(0, pos_emp + PopMail.CRLF.Length);
+				string mailbody = text.Substring(pos_emp + 2);
+				mailbody = mailbody.Trim().Trim(new char[]{'-'});
+
+				MessageId = FindHeader("Message-ID", header, 0).Trim(new char[] { '>', '<' });
+				Subject = FindHeader("Subject", header, 0).Trim();
+				From = FindHeader("From", header, 0);
+
+				ctype = FindHeader("Content-Type", header, ref start);
+				switch (ctype)
+				{
+					case ("multipart/mixed"):
+						{
+							ContentType = ContentTypes.MultipartMixed;
+
+							ctype_boundary = FindAttr("boundary", header, ref start);
+
+							List<string> boundary= new List<string>(mailbody.Split(new string[]{ctype_boundary}, StringSplitOptions.None));
+
+							List<string> content = new List<string>();
+							if (boundary.Count>0)
+							{
+								Body = boundary[0];
+								content.AddRange(boundary.GetRange(1, boundary.Count-1));
+							}
+
+							foreach (string c in content)
+							{
+								Children.Add(new ContentItem(c));
+							}
+						break;
+						}
+					case ("text/plain"):
+						{
+							ContentType = ContentTypes.TextPlain;
+
+							ctype_charset = FindAttr("charset", header, start);
+							ctype_name = FindAttr("name", header, start);
+
+							Body = mailbody;
+							break;
+						}
+				}
+
+				ctencoding = FindHeader("Content-Transfer-Encoding", header, start);
+				cdisp = FindHeader("Content-Disposition", header, ref start);
+
+				if (cdisp == "attachment")
+				{
+					cdisp_filename = FindAttr("filename", header, start);
+					if (ContentType == ContentTypes.None)
+					{
+						ContentType = ContentTypes.Attachment;
+						Body = mailbody;
+					}
+				}
+			}
+		}
+
+		public static string FindHeader(string header, string text, int start)
+		{
+			return FindHeader(header, text, ref start);
+		}
+
+	
+		public static string FindHeader(string header, string text, ref int start)
+		{
+			int start_pos = text.IndexOf(header + ":", start);
+			if (start_pos >= 0)
+			{
+				int pos = start_pos + header.Length + 1;
+				int pos_ok = text.IndexOf(CRLF, pos);
+				int pos_sep = text.IndexOf(";", pos);
+				if (pos_sep>=0 && pos_sep<pos_ok)
+					pos_ok=pos_sep;
+				if (pos_ok >= start_pos)
+				{
+					start = pos_ok+1;
+					return text.Substring(pos, pos_ok - pos).Trim();
+				}
+			}
+			return "";
+		}
+
+		public static string FindAttr(string attr, string text, int start)
+		{
+			int start1 = start;
+			return FindAttr(attr, text, ref start1);
+		}
+
+		public static string FindAttr(string attr, string text, ref int start)
+		{
+			int start_pos = text.IndexOf(attr + "=", start);
+			if (start_pos >= 0)
+			{
+				int pos = start_pos + attr.Length + 1;
+				int pos_ok = text.IndexOf(CRLF, pos);
+				int pos_sep = text.IndexOf(";", pos);
+				if (pos_sep>=0 && pos_sep<pos_ok)
+					pos_ok=pos_sep;
+				if (pos_ok >= start_pos)
+				{
+					start = pos_ok + 1;
+					return text.Substring(pos, pos_ok - pos).Trim(new char[] { '"', ' ' });
+				}
+			}
+			return "";
+		}
+	}
+}
