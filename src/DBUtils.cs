@@ -2,7 +2,7 @@ using System;
 using MySql.Data.MySqlClient;
 using System.Data;
 using System.Windows.Forms;
-using Sql;
+using static Sql;
 
 public class DBUtils
 {

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Windows.Forms;
 using System.Drawing;
 using DataModel;
-using Sql;
+using static Sql;
 using List_t = Sql.BaseObject<DataModel.DictItem>.List_t;
 
 using System.Data;

@@ -383,7 +383,7 @@ public class Sql
 		dest = (r[field] == DBNull.Value ? null : new DTime((DateTime)r[field]));
 	}
 	#endregion
-	public static List<string> FieldList(IDataReader r, DataModel.TableFormat format)
+	public static List<string> FieldList(IDataReader r, CMN.TableFormat format)
 	{
 		int num = r.FieldCount;
 		List<string> names = format.UsedFields;
@@ -601,7 +601,7 @@ public class Sql
 			if (this.Id > 0 && this.DBTable() != null)
 			{
 				result = Sql.DeleteRows(SqlMacros.QueryCommand("delete from " + this.DBTable() + "  where id = " + this.Id, conn, tran), ref err) >= 0;
-				result = (result ? Common.HistoryRecord.RemoveItem(this, conn, tran, ref err) : result);
+				result = (result ? CMN.HistoryRecord.RemoveItem(this, conn, tran, ref err) : result);
 			}
 			return result;
 		}
@@ -739,7 +739,7 @@ public class Sql
 					id_ = (uint)insertedId;
 
 					if (GetHistoryType() > 0)
-						result = Common.HistoryRecord.UpdateItem(this, conn, tran, ref err);
+						result = CMN.HistoryRecord.UpdateItem(this, conn, tran, ref err);
 				}
 			}
 			return result;
@@ -757,7 +757,7 @@ public class Sql
 									 CMN.DB.AddParam(
 										 CMN.DB.UpdateCommand(conn, tran, this.DBTable(), DbValues, "id", "id"),
 										 "id", this.Id), ref err);
-				result = (result ? Common.HistoryRecord.UpdateItem(this, conn, tran, ref err) : result);
+				result = (result ? CMN.HistoryRecord.UpdateItem(this, conn, tran, ref err) : result);
 			}
 			return result;
 		}
@@ -778,7 +778,7 @@ public class Sql
 				{
 					DbValues[member] = value;
 					if (GetHistoryType() > 0)
-						return Common.HistoryRecord.UpdateItem(conn, tran, ref err, GetHistoryId(), GetHistoryType(), member + "<=>" + SqlMacros.SqlValue(value), GetHistoryRefValue());
+						return CMN.HistoryRecord.UpdateItem(conn, tran, ref err, GetHistoryId(), GetHistoryType(), member + "<=>" + SqlMacros.SqlValue(value), GetHistoryRefValue());
 				}
 			}
 			return result;

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using DataModel;
+using CMN;
 using DBMapper;
 
 public class SqlMacros
@@ -15,7 +15,7 @@ public class SqlMacros
 		return cmd;
 	}
 
-	public static IDbCommand QueryCommand(string query, IDbConnection conn, IDbTransaction tran)
+	public static IDbCommand QueryCommand(string query, IDbConnection conn, IDbTransaction tran = null)
 	{
 		IDbCommand cmd = conn.CreateCommand();
 		cmd.CommandType = CommandType.Text;

@@ -78,6 +78,7 @@ public class TimeProfile
 		}
 		foreach (TimeSpan ts in revdict.Keys)
 		{
+			Console.Write(ts.TotalMilliseconds.ToString() + "----------" + String.Join("\n", revdict[ts].ToArray()) + "\r\n");
 		}
 	}
 

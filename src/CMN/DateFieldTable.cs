@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using Utils;
 using DBMapper;
 using TELBELIA.Persistence;
-using TELBELIA.DomainModel;
 
 namespace CMN {
 	public class DateFieldTable 
@@ -396,12 +395,12 @@ namespace CMN {
         Dictionary<TextBox, string> textboxValues_ = new Dictionary<TextBox, string>();
 		Dictionary<ComboBox, Object> comboValues_ = new Dictionary<ComboBox, object>();
 
-		public bool Make(TableLayoutFormat format, TableLayoutPanel layout, IDbConnection conn) {
+		public bool Make(global::TableLayoutFormat format, TableLayoutPanel layout, IDbConnection conn) {
 			
 			int row = 0;
 			layout.Padding = new Padding(0);
 			DBItem<DictItem>.List_t list;
-			foreach (RowLayoutFormat rowFormat in format.Rows) {
+			foreach (global::RowLayoutFormat rowFormat in format.Rows) {
 				int col = 0;
 				foreach (CellLayoutFormat cell in rowFormat.Cells) {
 					while (layout.ColumnCount < col + cell.ColSpan) {

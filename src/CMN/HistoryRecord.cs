@@ -17,7 +17,7 @@ namespace CMN {
             }
         }
 
-        public static bool RemoveItem(IHistoryObject obj, IDbConnection conn, IDbTransaction tran, ref string err) {
+        public static bool RemoveItem(Sql.HistoryObject obj, IDbConnection conn, IDbTransaction tran, ref string err) {
             if (obj.GetHistoryType() == 0)
                 return true;
 
@@ -26,7 +26,7 @@ namespace CMN {
             return item.DBCreate(conn, tran, ref err);
         }
 
-        public static bool UpdateItem(IHistoryObject obj, IDbConnection conn, IDbTransaction tran, ref string err) {
+        public static bool UpdateItem(Sql.HistoryObject obj, IDbConnection conn, IDbTransaction tran, ref string err) {
             if (obj.GetHistoryType() == 0)
                 return true;
             string objValue = obj.GetHistoryValue();
@@ -74,6 +74,10 @@ namespace CMN {
         public uint ObjectId { get { return getUInt("obj_id"); } }
 
         private static string tbl_ = "history";
+
+        protected override string DBTable() {
+            return tbl_;
+        }
 
         public static bool Load(IDbConnection conn, uint objectType, DTime from, DTime to, List_t result, string valueFilter) {
             string query =

@@ -38,8 +38,8 @@ namespace CMN
         }
         public static string Table = "languages";
         public static sql.database Database = sql.database.General;
-        public static string CodeField = "code ";
-        public static string NameField = "name ";
+        public static string CodeField = "code";
+        public static string NameField = "name";
 
         /*************************************************
          * Accessors

@@ -89,7 +89,7 @@ namespace CMN
                 n = n < row.ColumnCount ? row.ColumnCount : n;
             foreach (RowLayoutFormat row in rows_)
                 if (row.ColumnCount < n)
-                    row.Cells[row.ColumnCount - 1].ColSpan = n - row.ColumnCount + 1;
+                    row.Cells[row.Cells.Count - 1].ColSpan += n - row.ColumnCount;
         }
     }
 

@@ -1,7 +1,7 @@
 using System;
 using System.Data;
 using System.Windows.Forms;
-using Sql;
+using static Sql;
 
 namespace DataModel
 {
@@ -32,7 +32,7 @@ namespace DataModel
         //
 
         new public static Boolean LoadList(String query, List_t results)
-        { return BaseObject<DictItem>.LoadList<DictItem>(query, results); }
+        { return Sql.LoadList<DictItem>(query, results); }
 
         public static DictItem FindItem(UInt32 id, List_t list)
         {

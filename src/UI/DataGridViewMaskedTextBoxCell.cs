@@ -26,15 +26,15 @@ namespace UI
 
             if(ctl!= null)
             {
-                // Null or DBNull values start the edit as the empty DefaultNewRowValue. Any
-                // non-string Value makes the string cast throw.
+                // Null or DBNull values start the edit as the empty DefaultNewRowValue; any other
+                // Value, a number or a date included, starts it as its text.
                 if(this.Value == null || this.Value is System.DBNull)
                 {
                     ctl.Text = (string)this.DefaultNewRowValue;
                 }
                 else
                 {
-                    ctl.Text = (string)this.Value;
+                    ctl.Text = Convert.ToString(this.Value);
                 }
             }
         }

@@ -1,0 +1,9 @@
+using System;
+
+namespace CMN
+{
+    public interface IDateItem
+    {
+        DateTime Date { get; }
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace Common
+{
+    public class DataItemDescription
+    {
+        public Type Type;
+    }
+}

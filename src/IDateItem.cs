@@ -1,0 +1,5 @@
+public interface IDateItem
+{
+	DTime StartDate { get; }
+	DTime EndDate { get; }
+}

@@ -1,0 +1,4 @@
+public interface IIdItem
+{
+	uint Id { get; }
+}

@@ -1,0 +1,12 @@
+namespace Profile
+{
+    public interface IPropertyIndex
+    {
+        string[] IndexedProperties { get; }
+    }
+
+    public interface IPropertyUniqueIndex
+    {
+        string[] UniqueProperties { get; }
+    }
+}
