@@ -11,13 +11,17 @@ using Xunit;
 
 static class TestDb
 {
-	// Points DBUtils at this machine's enterprise database and opens its connection.
+	// Points DBUtils at this machine's enterprise database and opens its connection. Setting
+	// DataBase closes the connection, so it is set only when it changes.
 	public static IDbConnection Open()
 	{
-		DBUtils.Server = "127.0.0.1";
-		DBUtils.DataBase = "enterprise";
-		DBUtils.UserId = "enterprise";
-		DBUtils.Password = "enterprise";
+		if (DBUtils.DataBase != "enterprise")
+		{
+			DBUtils.Server = "127.0.0.1";
+			DBUtils.UserId = "enterprise";
+			DBUtils.Password = "enterprise";
+			DBUtils.DataBase = "enterprise";
+		}
 		return DBUtils.OpenConnection;
 	}
 
@@ -31,9 +35,11 @@ static class TestDb
 		return SqlMacros.QueryCommand(query, Open()).ExecuteScalar();
 	}
 
-	// A fresh scratch table of the given columns after an auto-increment id.
+	// A fresh scratch table of the given columns after an auto-increment id. MySql.Data 6.9 can't
+	// read MariaDB's utf8mb3 text of SHOW WARNINGS, so the drop raises no note.
 	public static void Table(string name, string columns)
 	{
+		Exec("SET sql_notes = 0");
 		Exec("DROP TABLE IF EXISTS " + name);
 		Exec("CREATE TABLE " + name + " (id INT UNSIGNED NOT NULL AUTO_INCREMENT PRIMARY KEY, " + columns + ")");
 	}
@@ -72,6 +78,12 @@ static class Ui
 	public static Action<Form> Click(string text)
 	{
 		return f => All<Button>(f).First(b => b.Text == text).PerformClick();
+	}
+
+	// The text of a message box (Mono keeps it in the form's msgbox_text).
+	public static string MessageText(Form f)
+	{
+		return (string)f.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(f);
 	}
 
 	public static IEnumerable<T> All<T>(Control c) where T : Control
