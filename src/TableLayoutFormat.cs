@@ -597,6 +597,9 @@ public class CellLayoutFormat
 			{
 				text_ = r.ReadString();
 
+				// ReadString stops on the td itself when the cell is empty or holds text alone; only
+				// markup after the text is skipped up to the cell's end.
+				if (r.Name.ToUpper() != "TD")
 				while (r.Read())
 				{
 					if (r.Name.ToUpper() == "TD" && r.NodeType == XmlNodeType.EndElement)
