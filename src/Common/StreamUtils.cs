@@ -152,7 +152,7 @@ namespace Common
         public static long GetLong(Stream stream)
         {
             var n = stream.ReadByte();
-            if (n < 0) return n;
+            if (n <= 0) return n;
             var bytes = new byte[n];
             stream.Read(bytes, 0, bytes.Length);
             return BitConverter.ToInt64(bytes, 0);
