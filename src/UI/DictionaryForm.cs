@@ -114,7 +114,7 @@ namespace UI
 						    // sight while leaving it in the cell value.
 						    if (format_.ContainFieldLabel(gvTable.Columns[i].Name, "SHA256"))
 						    {
-						        gvTable.Rows[row].Cells[i].Style.ForeColor = gvTable.Rows[row].Cells[i].Style.BackColor;
+						        gvTable.Rows[row].Cells[i].Style.ForeColor = gvTable.Rows[row].Cells[i].InheritedStyle.BackColor;
 						    }
 
 						    gvTable.Rows[row].Cells[i].Value = rdr[gvTable.Columns[i].Name];
