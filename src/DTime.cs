@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 /// <summary>
 /// Date and time read from the database; a NULL column is a null DTime.
@@ -34,17 +35,17 @@ public class DTime
 
 	public static string Toyyyy_MM_ddHHmmSS(DTime d, string sep)
 	{
-		return string.Format("{0:yyyy}{1}{0:MM}{1}{0:dd} {0:HH}:{0:mm}:{0:ss}", d.Value, sep);
+		return string.Format(CultureInfo.InvariantCulture, "{0:yyyy}{1}{0:MM}{1}{0:dd} {0:HH}:{0:mm}:{0:ss}", d.Value, sep);
 	}
 
 	public static string ToMMddyyyy(DTime d, string sep)
 	{
-		return d == null ? "" : string.Format("{0:MM}{1}{0:dd}{1}{0:yyyy}", d.Value, sep);
+		return d == null ? "" : string.Format(CultureInfo.InvariantCulture, "{0:MM}{1}{0:dd}{1}{0:yyyy}", d.Value, sep);
 	}
 
 	public static string ToTimeUID(DTime d)
 	{
-		return d.Value.ToString("yyyyMMddHHmmssfff");
+		return d.Value.ToString("yyyyMMddHHmmssfff", CultureInfo.InvariantCulture);
 	}
 
 	/// <summary>
