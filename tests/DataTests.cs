@@ -190,14 +190,6 @@ public class DataTests
 		Assert.Null(Language.Find(999u));
 	}
 
-	static List<HistoryRecord> HistoryRows(uint id)
-	{
-		DBObject.List_t rows = new DBObject.List_t();
-		HistoryRecord.List_t list = new HistoryRecord.List_t();
-		HistoryRecord.LoadList(SqlMacros.QueryCommand("select * from history where obj_type = 7 and obj_id = " + id + " order by id", TestDb.Open()), list);
-		return list;
-	}
-
 	[Fact]
 	public void IdObjectSavesAndRecordsHistory()
 	{
@@ -219,9 +211,9 @@ public class DataTests
 		Assert.True(t.DBDelete(conn, null, ref err));
 		Assert.Equal(0L, TestDb.Scalar("select count(*) from t_saved"));
 
-		List<HistoryRecord> rows = HistoryRows(t.Id);
+		List<DBObject> rows = Rows("select * from history where obj_type = 7 and obj_id = " + t.Id + " order by id");
 		Assert.Equal(new[] { "name<=>a'b\\c<;>num<=>1", "name<=>a'b\\c<;>num<=>2", "name<=>'x'", "" }, rows.Select(r => r.getString("obj_value")));
-		Assert.All(rows, r => Assert.Equal(42u, r.UserId));
+		Assert.All(rows, r => Assert.Equal(42u, r.getUInt("userrecord")));
 
 		Assert.False(new Tracked { Id = 5 }.DBCreate(conn, null, ref err));
 		Assert.False(new Tracked().DBUpdate(conn, null, ref err));
