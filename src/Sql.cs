@@ -288,6 +288,7 @@ public class Sql
 					else
 						return false;
 				}
+				r.Close();
 			}
 			else
 			{

@@ -109,6 +109,9 @@ public class SqlMacros
 					case TableFormat.Type.Text:
 					result = string.Format("'{0}'", string.Format("{0}", value).Replace("\\", "\\\\").Replace("'", "\\'"));
 					break;
+					default:
+					result = SqlValue(value);
+					break;
 				}
 			}
 			else

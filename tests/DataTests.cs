@@ -145,6 +145,7 @@ public class DataTests
 		Assert.Equal("a", into.getString("name"));
 		Assert.False(Sql.LoadOne(SqlMacros.QueryCommand("select * from t_load where id = 0", conn), into));
 		Assert.True(Sql.LoadOne(SqlMacros.QueryCommand("select * from t_load where id = 0", conn), into, true));
+		Assert.False(Sql.LoadOne(SqlMacros.QueryCommand("select id from t_load", conn), new DataModel.DictItem()));
 
 		Assert.False(Sql.LoadList(conn, null, "select * from no_such_table", list));
 		Assert.False(Sql.LoadOne(SqlMacros.QueryCommand("select * from no_such_table", conn), ref one));
@@ -180,14 +181,14 @@ public class DataTests
 	public void LanguagesAreReadAndFoundByCode()
 	{
 		TestDb.Open();
-		Language.LoadList(Language.Database.Open, null);
-		Assert.Equal(new[] { "en", "de", "sl" }, Language.Items.Select(l => l.Code).Take(3));
 		Language de = Language.Find("de");
 		Assert.Equal("German", de.Name);
 		Assert.Equal("de - German", de.FullName);
 		Assert.Same(de, Language.Find(de.Id));
 		Assert.Null(Language.Find("xx"));
 		Assert.Null(Language.Find(999u));
+		Language.LoadList(Language.Database.Open, null);
+		Assert.Equal(new[] { "en", "de", "sl" }, Language.Items.Select(l => l.Code).Take(3));
 	}
 
 	[Fact]
@@ -285,11 +286,8 @@ public class DataTests
 
 		TestDb.Exec("DROP PROCEDURE IF EXISTS p_count");
 		TestDb.Exec("CREATE PROCEDURE p_count() SELECT count(*) FROM t_text");
-		using (IDbConnection plain = new MySql.Data.MySqlClient.MySqlConnection(DBUtils.ConnectionString + ";Check Parameters=false"))
-		{
-			plain.Open();
-			Assert.Equal(2L, SqlMacros.ProcedureCommand(plain, null, "p_count").ExecuteScalar());
-		}
+		Assert.Equal(2L, SqlMacros.ProcedureCommand(conn, null, "p_count").ExecuteScalar());
+		TestDb.Exec("DROP PROCEDURE IF EXISTS p_none");
 
 		Assert.Equal(Tricky, SqlMacros.QueryCommand("select " + SqlMacros.SqlValue(Tricky), conn).ExecuteScalar());
 		Assert.Equal("null", SqlMacros.SqlValue(null));
@@ -306,6 +304,8 @@ public class DataTests
 		Assert.Equal("'7'", SqlMacros.SqlValue(7, "name", format));
 		Assert.Equal("'a\\'b'", SqlMacros.SqlValue("a'b", "other", format));
 		Assert.Equal("7", SqlMacros.SqlValue(7, "other", format));
+		format.FieldTypes["at"] = TableFormat.Type.DateTime;
+		Assert.Equal("'2024-03-04 05:06:07'", SqlMacros.SqlValue(new DTime(at), "at", format));
 		Assert.Equal("null", SqlMacros.SqlValue(null, "name", format));
 	}
 
@@ -324,6 +324,8 @@ public class DataTests
 		format.FieldTypes["num"] = TableFormat.Type.Integer;
 		Assert.Equal("7", f.Value("7", "num", format));
 		Assert.Equal("'a\\'b'", f.Value("a'b", "name", format));
+		format.FieldTypes["at"] = TableFormat.Type.DateTime;
+		Assert.Equal("'2024-03-04 05:06:07'", f.Value(new DTime(new DateTime(2024, 3, 4, 5, 6, 7)), "at", format));
 
 		Record first = Record.Create("id", 1, "name", Tricky, "num", 1);
 		long id = Convert.ToInt64(SqlMacros.QueryCommand(f.InsertQuery("t_text", first, "id"), conn).ExecuteScalar());
@@ -375,7 +377,28 @@ public class DataTests
 		r.Read();
 		Assert.False(some.FromXML(r, ref err));
 		Assert.NotEqual("", err);
-		Assert.False(CMN.Utils.UnpackRecord(some.DbValues, new byte[] { 1, 65, 200 }));
+		byte[] packed = CMN.Utils.PackRecord(o.DbValues, null);
+		DBObject cut = new DBObject();
+		err = "";
+		r = new XmlTextReader(new StringReader("<item id='3'>" + Convert.ToBase64String(packed, 0, packed.Length - 3) + "</item>"));
+		r.Read();
+		Assert.False(cut.FromXML(r, ref err));
+		Assert.NotEqual("", err);
+		Assert.Empty(cut.DbValues);
+
+		TestDb.Table("t_xml", "t TIME, g CHAR(36)");
+		TestDb.Exec("insert into t_xml (t, g) values ('-838:59:59', uuid())");
+		DBObject row = null;
+		Assert.True(Sql.LoadOne(SqlMacros.QueryCommand("select * from t_xml", TestDb.Open()), ref row));
+		DBObject copy = new DBObject();
+		copy.SetDBTable("t_xml");
+		r = new XmlTextReader(new StringReader(row.ToXML("item")));
+		r.Read();
+		Assert.True(copy.FromXML(r, ref err));
+		Assert.Equal(new[] { row.get("t"), row.get("g") }, new[] { copy.get("t"), copy.get("g") });
+		copy.Id = 0;
+		Assert.True(copy.DBCreate(TestDb.Open(), null, ref err));
+		Assert.Equal(1L, TestDb.Scalar("select count(distinct t, g) from t_xml where t = '-838:59:59'"));
 	}
 
 	[Fact]

@@ -35,11 +35,9 @@ static class TestDb
 		return SqlMacros.QueryCommand(query, Open()).ExecuteScalar();
 	}
 
-	// A fresh scratch table of the given columns after an auto-increment id. MySql.Data 6.9 can't
-	// read MariaDB's utf8mb3 text of SHOW WARNINGS, so the drop raises no note.
+	// A fresh scratch table of the given columns after an auto-increment id.
 	public static void Table(string name, string columns)
 	{
-		Exec("SET sql_notes = 0");
 		Exec("DROP TABLE IF EXISTS " + name);
 		Exec("CREATE TABLE " + name + " (id INT UNSIGNED NOT NULL AUTO_INCREMENT PRIMARY KEY, " + columns + ")");
 	}

@@ -122,6 +122,10 @@ namespace CMN
                         case TableFormat.Type.Text:
                             o = string.Format("'{0}'", EscapeText(value));
                             break;
+
+                        default:
+                            o = Value(value);
+                            break;
                     }
                 }
                 else

@@ -15,7 +15,7 @@ namespace CMN
 
         public static Language Find(uint id)
         {
-            foreach (Language pm in items_)
+            foreach (Language pm in Items)
             {
                 if (pm.Id == id)
                 {
@@ -27,7 +27,7 @@ namespace CMN
 
         public static Language Find(string code)
         {
-            foreach (Language pm in items_)
+            foreach (Language pm in Items)
             {
                 if (pm.Code == code)
                 {

@@ -15,6 +15,8 @@ namespace CMN
 
         const byte DTimeCode = 100;
         const byte BytesCode = 101;
+        const byte TimeSpanCode = 102;
+        const byte GuidCode = 103;
 
         /// <summary>
         /// Packs the named fields (split on ',', ';' or space; null for all) as name, type and value.
@@ -43,6 +45,18 @@ namespace CMN
                     w.Write((byte[])v);
                     continue;
                 }
+                if (v is TimeSpan)
+                {
+                    w.Write(TimeSpanCode);
+                    w.Write(((TimeSpan)v).Ticks);
+                    continue;
+                }
+                if (v is Guid)
+                {
+                    w.Write(GuidCode);
+                    w.Write(((Guid)v).ToByteArray());
+                    continue;
+                }
                 TypeCode t = Convert.GetTypeCode(v);
                 w.Write((byte)t);
                 if (t == TypeCode.DateTime)
@@ -56,36 +70,37 @@ namespace CMN
         }
 
         /// <summary>
-        /// Reads back what PackRecord wrote into values; false when the data is not such a record.
+        /// Reads back what PackRecord wrote into values. Data that is not such a record throws, and
+        /// values are then left as they were.
         /// </summary>
         public static bool UnpackRecord(Dictionary<string, object> values, byte[] data)
         {
-            try
+            Dictionary<string, object> read = new Dictionary<string, object>();
+            BinaryReader r = new BinaryReader(new MemoryStream(data));
+            while (r.BaseStream.Position < r.BaseStream.Length)
             {
-                BinaryReader r = new BinaryReader(new MemoryStream(data));
-                while (r.BaseStream.Position < r.BaseStream.Length)
-                {
-                    string name = r.ReadString();
-                    byte t = r.ReadByte();
-                    if (t == DTimeCode)
-                        values[name] = new DTime(DateTime.FromBinary(r.ReadInt64()));
-                    else if (t == BytesCode)
-                        values[name] = r.ReadBytes(r.ReadInt32());
-                    else if (t == (byte)TypeCode.Empty || t == (byte)TypeCode.DBNull)
-                        values[name] = null;
-                    else if (t == (byte)TypeCode.DateTime)
-                        values[name] = DateTime.FromBinary(r.ReadInt64());
-                    else if (t == (byte)TypeCode.Double || t == (byte)TypeCode.Single)
-                        values[name] = Convert.ChangeType(r.ReadDouble(), (TypeCode)t);
-                    else
-                        values[name] = Convert.ChangeType(r.ReadString(), (TypeCode)t, CultureInfo.InvariantCulture);
-                }
-                return true;
+                string name = r.ReadString();
+                byte t = r.ReadByte();
+                if (t == DTimeCode)
+                    read[name] = new DTime(DateTime.FromBinary(r.ReadInt64()));
+                else if (t == BytesCode)
+                    read[name] = r.ReadBytes(r.ReadInt32());
+                else if (t == TimeSpanCode)
+                    read[name] = new TimeSpan(r.ReadInt64());
+                else if (t == GuidCode)
+                    read[name] = new Guid(r.ReadBytes(16));
+                else if (t == (byte)TypeCode.Empty || t == (byte)TypeCode.DBNull)
+                    read[name] = null;
+                else if (t == (byte)TypeCode.DateTime)
+                    read[name] = DateTime.FromBinary(r.ReadInt64());
+                else if (t == (byte)TypeCode.Double || t == (byte)TypeCode.Single)
+                    read[name] = Convert.ChangeType(r.ReadDouble(), (TypeCode)t);
+                else
+                    read[name] = Convert.ChangeType(r.ReadString(), (TypeCode)t, CultureInfo.InvariantCulture);
             }
-            catch (Exception)
-            {
-            }
-            return false;
+            foreach (KeyValuePair<string, object> kv in read)
+                values[kv.Key] = kv.Value;
+            return true;
         }
     }
 }
