@@ -84,7 +84,7 @@ public class DateItemStorage
 		sdates.Sort();
 		foreach (DateTime d in sdates)
 		{
-			if (d > date)
+			if (d > date && changableItems_[d].Count > 0)
 			{
 				foreach (IDateItem item in changableItems_[d])
 				{

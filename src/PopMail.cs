@@ -16,13 +16,14 @@ public class PopMail
 		public static string QuotedPrintableDecode(string input)
 		{
 			string pattern = "=[0-9A-Z]{2}";
+			input = input.Replace("=" + CRLF, "");
 			Regex re = new Regex(pattern, RegexOptions.Multiline);
 			foreach (Match m in re.Matches(input))
 			{
 				char x = Convert.ToChar(Convert.ToInt32(m.Groups[0].Value.Substring(1), 16));
 				input = input.Replace(m.Groups[0].Value, x.ToString());
 			}
-			return input.Replace("=" + CRLF, "");
+			return input;
 		}
 
 		public static byte[] Base64Decode(string input)
@@ -460,7 +461,7 @@ public class PopMail
 
 							ctype_boundary = FindAttr("boundary", header, ref start);
 
-							List<string> boundary= new List<string>(mailbody.Split(new string[]{ctype_boundary}, StringSplitOptions.None));
+							List<string> boundary= new List<string>(mailbody.Split(new string[]{ctype_boundary.TrimStart('-')}, StringSplitOptions.None));
 
 							List<string> content = new List<string>();
 							if (boundary.Count>0)

@@ -148,13 +148,20 @@ public class FormsTests
 			Assert.Equal(DialogResult.OK, result);
 			Assert.Equal(new DateTime(2024, 7, 8), dialog.Date.Value);
 
-			Ui.Answer(() => result = dialog.ShowDialog(), Ui.Click("Cancel"));
+			Ui.Answer(() => result = dialog.ShowDialog(), f =>
+			{
+				Ui.All<DateTimePicker>(f).Single().Value = new DateTime(2024, 9, 9);
+				Ui.Click("Cancel")(f);
+			});
 			Assert.Equal(DialogResult.Cancel, result);
+			Assert.Equal(new DateTime(2024, 7, 8), dialog.Date.Value);
 
 			dialog.UseEmpty = true;
 			Ui.Answer(() => result = dialog.ShowDialog(), Ui.Click("Empty"));
 			Assert.Equal(DialogResult.OK, result);
 			Assert.Null(dialog.Date);
+			Ui.Answer(() => result = dialog.ShowDialog(), Ui.Click("OK"));
+			Assert.Equal(new DateTime(2024, 9, 9), dialog.Date.Value);
 		}
 	}
 

@@ -99,6 +99,9 @@ public class MailStreamTests
 		Assert.Equal(PopMail.ContentItem.ContentTypes.Attachment, part.ContentType);
 		PopMail.Attach attach = Assert.Single(report.Attachments);
 		Assert.Equal(new[] { "a.txt", "aGVsbG8=" }, new[] { attach.FileName, attach.Text });
+		PopMail.ContentItem dashed = new PopMail.ContentItem(Report.Replace("XYZ", "----=_Part_1"));
+		Assert.Equal(content.Children.Select(c => c.ContentType), dashed.Children.Select(c => c.ContentType));
+		Assert.Equal("Hello\r\n", dashed.Children[0].Body);
 
 		pop.Disconnect();
 		server.Join();
@@ -115,6 +118,7 @@ public class MailStreamTests
 	public void MimeDecodesAndSavesBodies()
 	{
 		Assert.Equal("a=b c", PopMail.Mime.QuotedPrintableDecode("a=3Db=\r\n=20c"));
+		Assert.Equal("a=\r\nbc", PopMail.Mime.QuotedPrintableDecode("a=3D\r\nb=\r\nc"));
 		Assert.Equal("hi", Encoding.ASCII.GetString(PopMail.Mime.Base64Decode("aGk=")));
 		string path = Path.GetTempFileName();
 		PopMail.Mime.Save("x=3Dy", "quoted-printable", path);
@@ -190,7 +194,7 @@ public class MailStreamTests
 		List<List<string>> records = new List<List<string>> { new List<string> { "a", "say \"hi\"" }, new List<string> { null, "b" } };
 		string nl = Environment.NewLine;
 		Assert.Equal("\"\ta\",\"\tsay \"\"hi\"\"\"" + nl + "\"\t\",\"\tb\"" + nl, CsvExport.Generate(records));
-		Assert.Equal("x,y" + nl + "\"\ta\";\"\tsay \"\"hi\"\"\"" + nl + "\"\t\";\"\tb\"" + nl, CsvExport.Generate(records, ";", new[] { "x", "y" }));
+		Assert.Equal("x;y" + nl + "\"\ta\";\"\tsay \"\"hi\"\"\"" + nl + "\"\t\";\"\tb\"" + nl, CsvExport.Generate(records, ";", new[] { "x", "y" }));
 		Assert.Equal("", CsvExport.Generate(new List<List<string>>()));
 		string folder = Path.Combine(Path.GetTempPath(), "csv_" + Guid.NewGuid());
 		CsvExport.Save("report", "x,y", false, folder);

@@ -46,8 +46,9 @@ class Person : IIdItem, IPropertyIndex, IPropertyUniqueIndex
 	public uint Id { get; set; }
 	public string City { get; set; }
 	public string Email { get; set; }
+	public string Phone { get; set; }
 	public string[] IndexedProperties { get { return new[] { "City" }; } }
-	public string[] UniqueProperties { get { return new[] { "Email" }; } }
+	public string[] UniqueProperties { get { return new[] { "Phone", "Email" }; } }
 }
 
 class Employee : Person
@@ -95,6 +96,8 @@ public class StorageTests
 		s.Remove(open);
 		Assert.Equal(new IDateItem[] { c, b }, s.Items);
 		Assert.Equal(new IDateItem[] { b }, s.ActiveOnDate(Jan(7)));
+		s.Remove(b);
+		Assert.Equal(new IDateItem[] { c }, s.ActiveAfterDate(Jan(1)));
 
 		DateItemTypedStorage typed = new DateItemTypedStorage();
 		OtherPeriod other = new OtherPeriod { StartDate = new DTime(Jan(3)) };
@@ -207,7 +210,9 @@ public class StorageTests
 		typed.AddItem(new Employee { Id = 1, City = "Paris", Email = "ann@x" });
 		Assert.Equal(new[] { typeof(Person), typeof(Employee) }, typed.Keys);
 		Assert.Throws<ArgumentException>(() => typed.AddItem(new Person { Id = 1, Email = "new@x" }));
-		Assert.Throws<ArgumentException>(() => typed.AddItem(new Person { Id = 3, Email = "bob@x" }));
+		Assert.Throws<ArgumentException>(() => typed.AddItem(new Person { Id = 3, Phone = "555", Email = "bob@x" }));
+		typed.AddItem(new Person { Id = 3, Phone = "555", Email = "cat@x" });
+		Assert.Throws<ArgumentException>(() => typed.AddItem(new Person { Id = 4, Email = "bob@x" }));
 		typed.RemoveItem(ann);
 		typed.AddItem(ann);
 		typed.RemoveItem("not indexed");

@@ -29,7 +29,7 @@ namespace Common
             StreamWriter writer = new StreamWriter(stream);
 
             if (headers != null)
-                writer.WriteLine(GenerateHeader(headers, ','));
+                writer.WriteLine(GenerateHeader(headers, separator));
 
             foreach (List<string> record in records)
                 writer.WriteLine(string.Join(separator, record.Select(v => ClearData(v))));
@@ -43,12 +43,9 @@ namespace Common
             }
         }
 
-        private static string GenerateHeader(string[] headers, char separator = ',')
+        private static string GenerateHeader(string[] headers, string separator = ",")
         {
-            StringBuilder sb = new StringBuilder();
-            foreach (string header in headers)
-                sb.AppendFormat("{0}{1}", header, separator);
-            return sb.ToString().TrimEnd(separator);
+            return string.Join(separator, headers);
         }
 
         private static string ClearData(string o)

@@ -18,7 +18,17 @@ namespace Profile
         public void Add(object item)
         {
             ids_.Add(item);
-            unique_.Add(item);
+            try
+            {
+                unique_.Add(item);
+            }
+            catch (ArgumentException)
+            {
+                // a refused item leaves no entry behind
+                ids_.Remove(item);
+                unique_.Remove(item);
+                throw;
+            }
             index_.Add(item);
         }
 

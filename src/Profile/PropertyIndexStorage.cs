@@ -168,10 +168,9 @@ namespace Profile
                         val = idxProp.GetValue(t, null);
                     }
 
-                    if (val != null && items_.ContainsKey(name))
+                    if (val != null && items_.ContainsKey(name) && items_[name].ContainsKey(val) && items_[name][val] == t)
                     {
-                        // Removes the entry for this value whichever item holds it, without
-                        // checking that it is t.
+                        // Removes the entry for this value only when t holds it.
                         items_[name].Remove(val);
                     }
                 }

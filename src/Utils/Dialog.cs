@@ -13,7 +13,7 @@ namespace Utils
             DateTimePicker picker_ = new DateTimePicker();
             Button empty_ = new Button();
             bool useEmpty_ = false;
-            bool isEmpty_ = false;
+            DTime date_ = DTime.Today;
 
             public AskDate()
             {
@@ -25,13 +25,14 @@ namespace Utils
                 Button ok = new Button();
                 ok.Text = "OK";
                 ok.DialogResult = DialogResult.OK;
+                ok.Click += (s, e) => date_ = new DTime(picker_.Value.Date);
                 Button cancel = new Button();
                 cancel.Text = "Cancel";
                 cancel.DialogResult = DialogResult.Cancel;
                 empty_.Text = "Empty";
                 empty_.DialogResult = DialogResult.OK;
                 empty_.Visible = false;
-                empty_.Click += (s, e) => isEmpty_ = true;
+                empty_.Click += (s, e) => date_ = null;
                 FlowLayoutPanel panel = new FlowLayoutPanel();
                 panel.AutoSize = true;
                 panel.Controls.AddRange(new Control[] { picker_, ok, empty_, cancel });
@@ -48,8 +49,8 @@ namespace Utils
 
             public DTime Date
             {
-                get { return isEmpty_ ? null : new DTime(picker_.Value.Date); }
-                set { picker_.Value = value.Value; }
+                get { return date_; }
+                set { date_ = value; picker_.Value = value.Value; }
             }
         }
     }
