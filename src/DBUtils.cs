@@ -39,21 +39,23 @@ public class DBUtils
 	{
 		if (tran_ != null)
 			tran_.Commit();
+		tran_ = null;
 	}
 
 	public static void Rollback()
 	{
 		if (tran_ != null)
 			tran_.Rollback();
+		tran_ = null;
 	}
 
-	public static IDbTransaction BeginTransaction(IDbConnection conn)
+	public static IDbTransaction BeginTransaction(IDbConnection conn, IsolationLevel? level = null)
 	{
 		if (conn == null || conn.State == ConnectionState.Broken || conn.State == ConnectionState.Closed)
 		{
 			return null;
 		}
-		return tran_ = conn.BeginTransaction();
+		return tran_ = level.HasValue ? conn.BeginTransaction(level.Value) : conn.BeginTransaction();
 	}
 
 	public static IDbConnection conn_ = null;

@@ -241,7 +241,7 @@ public class Sql
 			if (r.Read())
 			{
 				T item = (factory == null ? new T() : factory.Create(r));
-				if (item.Read(r))
+				if (item != null && item.Read(r))
 				{
 					r.Close();
 					if (item.InitMembers(cmd.Connection, cmd.Transaction))

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using CMN;
 using DBMapper;
 
@@ -84,7 +85,7 @@ public class SqlMacros
 						result = string.Format("'{0}'", DTime.Toyyyy_MM_ddHHmmSS(new DTime((DateTime)value), "-"));
 					}
 					else
-						result = string.Format("{0}", value);
+						result = string.Format(CultureInfo.InvariantCulture, "{0}", value);
 		}
 		return result;
 	}
@@ -103,7 +104,7 @@ public class SqlMacros
 				{
 					case TableFormat.Type.Integer:
 					case TableFormat.Type.Double:
-					result = string.Format("{0}", value);
+					result = string.Format(CultureInfo.InvariantCulture, "{0}", value);
 					break;
 					case TableFormat.Type.String:
 					case TableFormat.Type.Text:
@@ -121,7 +122,7 @@ public class SqlMacros
 			}
 			else
 			{
-				result = string.Format("{0}", value);
+				result = string.Format(CultureInfo.InvariantCulture, "{0}", value);
 			}
 		}
 		return result;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Xml;
@@ -60,6 +61,9 @@ public class DataTests
 		insert.ExecuteNonQuery();
 		DBUtils.Commit();
 		Assert.Equal(new DateTime(2024, 2, 29), TestDb.Scalar("select d from t_tran"));
+		new DBUtilsConnector().BeginTransaction(IsolationLevel.Serializable);
+		Assert.Equal(IsolationLevel.Serializable, DBUtils.Transaction.IsolationLevel);
+		DBUtils.Rollback();
 	}
 
 	[Fact]
@@ -146,6 +150,9 @@ public class DataTests
 		Assert.False(Sql.LoadOne(SqlMacros.QueryCommand("select * from t_load where id = 0", conn), into));
 		Assert.True(Sql.LoadOne(SqlMacros.QueryCommand("select * from t_load where id = 0", conn), into, true));
 		Assert.False(Sql.LoadOne(SqlMacros.QueryCommand("select id from t_load", conn), new DataModel.DictItem()));
+		DataModel.DictItem unread = null;
+		Assert.False(Sql.LoadOne(SqlMacros.QueryCommand("select id from t_load", conn), ref unread, new Sql.Factory<DataModel.DictItem>()));
+		Assert.Equal(2L, TestDb.Scalar("select count(*) from t_load"));
 
 		Assert.False(Sql.LoadList(conn, null, "select * from no_such_table", list));
 		Assert.False(Sql.LoadOne(SqlMacros.QueryCommand("select * from no_such_table", conn), ref one));
@@ -256,6 +263,21 @@ public class DataTests
 
 	const string Tricky = "it's a \\ path";
 
+	// Calls each of make under a culture that writes a decimal comma.
+	static string[] WithDecimalComma(params Func<string>[] make)
+	{
+		CultureInfo culture = CultureInfo.CurrentCulture;
+		CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+		try
+		{
+			return make.Select(m => m()).ToArray();
+		}
+		finally
+		{
+			CultureInfo.CurrentCulture = culture;
+		}
+	}
+
 	static List<DBObject> Rows(string query)
 	{
 		DBObject.List_t rows = new DBObject.List_t();
@@ -307,6 +329,8 @@ public class DataTests
 		format.FieldTypes["at"] = TableFormat.Type.DateTime;
 		Assert.Equal("'2024-03-04 05:06:07'", SqlMacros.SqlValue(new DTime(at), "at", format));
 		Assert.Equal("null", SqlMacros.SqlValue(null, "name", format));
+		format.FieldTypes["d"] = TableFormat.Type.Double;
+		Assert.Equal(new[] { "1.5", "1.5", "1.5" }, WithDecimalComma(() => SqlMacros.SqlValue(1.5), () => SqlMacros.SqlValue(1.5, "d", format), () => SqlMacros.SqlValue(1.5m, "other", format)));
 	}
 
 	[Fact]
@@ -326,6 +350,8 @@ public class DataTests
 		Assert.Equal("'a\\'b'", f.Value("a'b", "name", format));
 		format.FieldTypes["at"] = TableFormat.Type.DateTime;
 		Assert.Equal("'2024-03-04 05:06:07'", f.Value(new DTime(new DateTime(2024, 3, 4, 5, 6, 7)), "at", format));
+		format.FieldTypes["d"] = TableFormat.Type.Double;
+		Assert.Equal(new[] { "1.5", "1.5", "1.5" }, WithDecimalComma(() => f.Value(1.5), () => f.Value(1.5, "d", format), () => f.Value(1.5m, "other", format)));
 
 		Record first = Record.Create("id", 1, "name", Tricky, "num", 1);
 		long id = Convert.ToInt64(SqlMacros.QueryCommand(f.InsertQuery("t_text", first, "id"), conn).ExecuteScalar());
@@ -335,7 +361,7 @@ public class DataTests
 		Assert.Equal(3, parts.Length);
 		foreach (string q in parts)
 			SqlMacros.QueryCommand(q, conn).ExecuteNonQuery();
-		SqlMacros.QueryCommand(SqlFormat.InsertUpdateBulkQuery("t_text", new List<Record> { Record.Create("name", "again", "num", 10), Record.Create("name", "new", "num", 20) }, "", "name", ""), conn).ExecuteNonQuery();
+		SqlMacros.QueryCommand(SqlFormat.InsertUpdateBulkQuery("t_text", new List<Record> { Record.Create("name", "again", "num", 10), Record.Create("name", "new", "num", 20) }, "", "name, num", ""), conn).ExecuteNonQuery();
 		SqlMacros.QueryCommand(f.UpdateFieldsQuery("t_text", Record.Create("name", "u", "num", 3), 50, "num"), conn).ExecuteNonQuery();
 		SqlMacros.QueryCommand(f.UpdateQuery("t_text", Record.Create("id", 9, "name", "v'"), (uint)id, "id"), conn).ExecuteNonQuery();
 		SqlMacros.QueryCommand(f.InsertPlain("t_text", Record.Create("name", "'plain'", "num", "30")), conn).ExecuteNonQuery();
@@ -443,6 +469,12 @@ public class DataTests
 		Assert.Equal("id: 1\nname: b", decoder.Text(merged[1]));
 		Assert.Equal("", decoder.Text(null));
 		Assert.Equal("Changes", decoder.Title);
+
+		// A later change of the same object is a record of its own.
+		Assert.True(HistoryRecord.UpdateItem(conn, null, ref err, 1, 8, "num<=>4", 3));
+		HistoryRecord.List_t both = new HistoryRecord.List_t();
+		Assert.True(HistoryRecord.Load(conn, 8, 1, null, null, "", both));
+		Assert.Equal(new[] { longValue, "num<=>4" }, both.Select(h => h.getString("obj_value")));
 	}
 
 	class UserRecord : Record

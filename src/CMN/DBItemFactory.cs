@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.Linq;
 
 namespace CMN
@@ -88,7 +89,7 @@ namespace CMN
             }
             else
             {
-                o = string.Format("{0}", value);
+                o = string.Format(CultureInfo.InvariantCulture, "{0}", value);
             }
 
             return o;
@@ -115,7 +116,7 @@ namespace CMN
                     {
                         case TableFormat.Type.Double:
                         case TableFormat.Type.Integer:
-                            o = string.Format("{0}", value);
+                            o = string.Format(CultureInfo.InvariantCulture, "{0}", value);
                             break;
 
                         case TableFormat.Type.String:
@@ -136,7 +137,7 @@ namespace CMN
                     }
                     else
                     {
-                        o = string.Format("{0}", value);
+                        o = string.Format(CultureInfo.InvariantCulture, "{0}", value);
                     }
                 }
             }
@@ -227,7 +228,7 @@ namespace CMN
 
             // more
             query += " ON DUPLICATE KEY UPDATE ";            
-            List<string> q = updated.Split(new char[] { ';', ',', ' ' }).Select(s => string.Format("`{0}`=VALUES(`{0}`)", s)).ToList();
+            List<string> q = updated.Split(new char[] { ';', ',', ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(s => string.Format("`{0}`=VALUES(`{0}`)", s)).ToList();
             query += string.Join(",", q);
             return query;
         }

@@ -12,7 +12,7 @@ namespace CMN
 
         public void BeginTransaction(IsolationLevel? level = null)
         {
-            DBUtils.BeginTransaction(Connection);
+            DBUtils.BeginTransaction(Connection, level);
         }
 
         public void Close()

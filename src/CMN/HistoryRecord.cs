@@ -43,6 +43,9 @@ namespace CMN {
                     parts.Add(objectValueTrimmed.Substring(i));
                 else
                     parts.Add(objectValueTrimmed.Substring(i, 245));
+            // An empty value is recorded too.
+            if (parts.Count == 0)
+                parts.Add(objectValueTrimmed);
 
             bool res = false;
             for (int i = 0; i < parts.Count; i++) {
@@ -136,23 +139,24 @@ namespace CMN {
             bool load_ok = DBItem<HistoryRecord>.LoadList(DB.QueryCommand(query, conn, null), db_res);
             if (load_ok) {
                 Dictionary<string, HistoryRecord> history = new Dictionary<string, HistoryRecord>();
+                List_t records = new List_t();
 
                 // connect items
                 foreach (HistoryRecord item in db_res) {
                     string key = item.ObjectType.ToString() + "_" + item.ObjectId.ToString();
                     if (!history.ContainsKey(key))
-                        history[key] = item;
+                        records.Add(history[key] = item);
                     else {
                         if (((item.DateRecord - history[key].DateRecord) < delta) ||
                             history[key].getString("obj_value").EndsWith("<->")) {
                             string val = history[key].getString("obj_value").Replace("<->", "") + item.getString("obj_value");
                             history[key].set("obj_value", val);
                         } else
-                            history[key] = item;
+                            records.Add(history[key] = item);
                     }
                 }
 
-                foreach (HistoryRecord it in history.Values) {
+                foreach (HistoryRecord it in records) {
                     if ((valueFilter.Length == 0) || it.GetHistoryValue().Contains(valueFilter))
                         result.Add(it);
                 }
