@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Text;
 using System.Net.Mail;
 using System.Net.Sockets;
 using System.IO;
@@ -15,13 +17,17 @@ public class PopMail
 	{
 		public static string QuotedPrintableDecode(string input)
 		{
-			string pattern = "=[0-9A-Z]{2}";
+			string pattern = "(=[0-9A-Z]{2})+";
 			input = input.Replace("=" + CRLF, "");
 			Regex re = new Regex(pattern, RegexOptions.Multiline);
 			foreach (Match m in re.Matches(input))
 			{
-				char x = Convert.ToChar(Convert.ToInt32(m.Groups[0].Value.Substring(1), 16));
-				input = input.Replace(m.Groups[0].Value, x.ToString());
+				// A run of encoded bytes is one UTF-8 text; bytes that are not UTF-8 stay a char each.
+				byte[] bytes = m.Groups[0].Value.Split(new char[] { '=' }, StringSplitOptions.RemoveEmptyEntries).Select(h => Convert.ToByte(h, 16)).ToArray();
+				string x = Encoding.UTF8.GetString(bytes);
+				if (x.Contains('\uFFFD'))
+					x = new string(bytes.Select(b => (char)b).ToArray());
+				input = input.Replace(m.Groups[0].Value, x);
 			}
 			return input;
 		}
@@ -63,6 +69,8 @@ public class PopMail
         }
         catch (Exception)
         {
+            // Not saved: Path is cleared so that the caller sees it.
+            Path = "";
         }
 
 
@@ -183,7 +191,7 @@ public class PopMail
 		protected override void Parse()
 		{
 			string[] pats = Text.Split(new char[] { ' ' });
-			if (pats.Length > 2)
+			if (Status == Ok && pats.Length > 2)
 			{
 				Count = Convert.ToInt32(pats[1]);
 				Size = Convert.ToInt32(pats[2]);
@@ -234,13 +242,13 @@ public class PopMail
 		protected override void Read(StreamReader r, Answer ans)
 		{
 			List<string> response = new List<string>();
-			string line = r.ReadLine();
-			if (line[0] != '-')
+			string line = r.ReadLine() ?? throw new InvalidOperationException("Connection closed");
+			if (line.Length > 0 && line[0] != '-')
 			{
 				while (line != ".")
 				{
 					response.Add(line);
-					line = r.ReadLine();
+					line = r.ReadLine() ?? throw new InvalidOperationException("Connection closed");
 				}
 			}
 			ans.Create(response);
@@ -307,6 +315,8 @@ public class PopMail
 			ans = new PopMail.Answer();
 			cmd.Send(NetStrm, RdStrm, ans);
 			AddLog(ans.Text);
+			if (ans.Status != PopMail.Answer.Ok)
+				throw new InvalidOperationException("Login refused: " + ans.Text);
 
 			PopMail.StatAnswer sans = Stat();
 			AddLog(sans.Text);
@@ -318,13 +328,14 @@ public class PopMail
 		{
 			AddLog("Error: " + ex.ToString());
 		}
+		Server.Close();
 		return null;
 	}
 
 	public void Save(List<PopMail.Answer> res, string folder)
 	{
 		int i = 0;
-		string prefix = DTime.ToTimeUID(DTime.Today);
+		string prefix = DTime.ToTimeUID(DTime.Now);
 
 		string dir = @"c:\tmpmanifest\";
 		if (!Directory.Exists(dir))
@@ -488,7 +499,8 @@ public class PopMail
 						}
 				}
 
-				ctencoding = FindHeader("Content-Transfer-Encoding", header, start);
+				ctencoding = FindHeader("Content-Transfer-Encoding", header, 0);
+				start = 0;
 				cdisp = FindHeader("Content-Disposition", header, ref start);
 
 				if (cdisp == "attachment")
@@ -511,7 +523,7 @@ public class PopMail
 	
 		public static string FindHeader(string header, string text, ref int start)
 		{
-			int start_pos = text.IndexOf(header + ":", start);
+			int start_pos = text.IndexOf(header + ":", start, StringComparison.OrdinalIgnoreCase);
 			if (start_pos >= 0)
 			{
 				int pos = start_pos + header.Length + 1;

@@ -28,10 +28,12 @@ public class TimeProfile
 	public static void ClearAll()
 	{
 		starts_.Clear();
+		times_.Clear();
 	}
 	public static void Clear(string key)
 	{
 		starts_.Remove(key);
+		times_.Remove(key);
 	}
 
 	public static void Start(string key)

@@ -8,6 +8,7 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Common;
 using Xunit;
@@ -40,7 +41,8 @@ public class MailStreamTests
 
 	static readonly string Old = Crlf("Message-ID: <m2@x>", "Subject: Old", "Content-Type: text/plain; charset=us-ascii", "", "Bye");
 
-	// A POP3 server on 127.0.0.1:110 holding the two messages; it records the commands it gets.
+	// A POP3 server on 127.0.0.1:110 holding the two messages; it records the commands it gets. It
+	// refuses a password other than "secret", and drops the user "cut" in the middle of a message.
 	static Thread Pop3(List<string> received)
 	{
 		TcpListener listener = new TcpListener(IPAddress.Loopback, 110);
@@ -52,13 +54,22 @@ public class MailStreamTests
 				StreamReader r = new StreamReader(c.GetStream());
 				StreamWriter w = new StreamWriter(c.GetStream()) { NewLine = "\r\n", AutoFlush = true };
 				w.WriteLine("+OK ready");
-				string line;
+				string line, user = "";
+				bool signedIn = false;
 				while ((line = r.ReadLine()) != null)
 				{
 					received.Add(line);
 					string[] p = line.Split(' ');
-					if (p[0] == "STAT")
-						w.WriteLine("+OK 2 " + (Report.Length + Old.Length));
+					user = p[0] == "USER" ? p[1] : user;
+					if (p[0] == "PASS")
+						w.WriteLine((signedIn = p[1] == "secret") ? "+OK" : "-ERR invalid password");
+					else if (p[0] == "STAT")
+						w.WriteLine(signedIn ? "+OK 2 " + (Report.Length + Old.Length) : "-ERR not signed in");
+					else if (p[0] == "RETR" && user == "cut")
+					{
+						w.Write("+OK message follows\r\nSubject: Cut\r\n");
+						break;
+					}
 					else if (p[0] == "RETR")
 						w.WriteLine("+OK message follows\r\n" + (p[1] == "1" ? Report : Old) + "\r\n.");
 					else
@@ -111,7 +122,28 @@ public class MailStreamTests
 
 		string folder = Path.Combine(Path.GetTempPath(), "mail_" + Guid.NewGuid());
 		pop.Save(messages, folder);
-		Assert.Equal("hello", File.ReadAllText(folder + @"\" + DTime.ToTimeUID(DTime.Today) + @"\a.txt"));
+		string first = attach.Path;
+		Thread.Sleep(5);
+		pop.Save(messages, folder);
+		Assert.NotEqual(first, attach.Path);
+		Assert.Equal(new[] { "hello", "hello" }, new[] { File.ReadAllText(first), File.ReadAllText(attach.Path) });
+		PopMail.Attach bad = new PopMail.Attach { FileName = "b.txt", Text = "not base64" };
+		bad.Save(folder);
+		Assert.Equal("", bad.Path);
+
+		// A refused password, and a connection dropped during a message.
+		server = Pop3(received);
+		Assert.Null(pop.Connect("127.0.0.1", "ann", "wrong"));
+		Assert.StartsWith("-ERR", (string)pop.Log.Items[2]);
+		server.Join();
+		server = Pop3(received);
+		PopMail cut = new PopMail();
+		stat = cut.Connect("127.0.0.1", "cut", "secret");
+		Task<List<PopMail.Answer>> retrieve = Task.Run(() => cut.RetrieveMessages(stat));
+		Assert.True(retrieve.Wait(10000));
+		Assert.Empty(retrieve.Result);
+		cut.Server.Close();
+		server.Join();
 	}
 
 	[Fact]
@@ -119,6 +151,7 @@ public class MailStreamTests
 	{
 		Assert.Equal("a=b c", PopMail.Mime.QuotedPrintableDecode("a=3Db=\r\n=20c"));
 		Assert.Equal("a=\r\nbc", PopMail.Mime.QuotedPrintableDecode("a=3D\r\nb=\r\nc"));
+		Assert.Equal("čaj é", PopMail.Mime.QuotedPrintableDecode("=C4=8Daj =E9"));
 		Assert.Equal("hi", Encoding.ASCII.GetString(PopMail.Mime.Base64Decode("aGk=")));
 		string path = Path.GetTempFileName();
 		PopMail.Mime.Save("x=3Dy", "quoted-printable", path);
@@ -140,12 +173,14 @@ public class MailStreamTests
 			{
 				NetworkStream c = client.GetStream(), s = accepted.GetStream();
 				byte[] data = Enumerable.Range(0, 10000).Select(i => (byte)i).ToArray();
-				string put = Path.GetTempFileName();
+				// A name's folders are left out: the file is the current folder's.
+				string put = Path.GetTempFileName(), name = Path.GetFileName(put);
 				StreamUtils.PutLong(data.Length, c);
 				StreamUtils.PutString(put, c);
 				c.Write(data, 0, data.Length);
 				Assert.True(StreamUtils.PutFile(s));
-				Assert.Equal(data, File.ReadAllBytes(put));
+				Assert.Equal(data, File.ReadAllBytes(name));
+				Assert.Empty(File.ReadAllBytes(put));
 
 				StreamUtils.PutLong(0, c);
 				StreamUtils.PutString(put, c);
@@ -162,6 +197,18 @@ public class MailStreamTests
 				StreamUtils.PutString(put + ".missing", c);
 				StreamUtils.GetFile(s);
 				Assert.Equal(0L, StreamUtils.GetLong(c));
+				File.Delete(name);
+
+				// A string and a length that arrive in parts.
+				MemoryStream m = new MemoryStream();
+				StreamUtils.PutString("in parts", m);
+				StreamUtils.PutLong(1L << 40, m);
+				byte[] all = m.ToArray();
+				c.Write(all, 0, 8);
+				Task later = Task.Run(() => { Thread.Sleep(200); c.Write(all, 8, 9); Thread.Sleep(200); c.Write(all, 17, 5); });
+				Assert.Equal("in parts", StreamUtils.GetString(s));
+				Assert.Equal(1L << 40, StreamUtils.GetLong(s));
+				later.Wait();
 			}
 		}
 		listener.Stop();

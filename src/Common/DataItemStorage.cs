@@ -138,11 +138,8 @@ namespace Common
 
         public static DataItem[] Sort(List<DataItem> list, bool reverse = false)
         {
-            var slist = new SortedList<DateTime, DataItem>();
-            foreach (var di in list)
-                slist[di.Date.Date] = di;
-
-            DataItem[] result = slist.Values.ToArray();
+            // Items of the same day keep their order.
+            DataItem[] result = list.OrderBy(di => di.Date.Date).ToArray();
             if (reverse)
                 Array.Reverse(result);
 

@@ -17,6 +17,8 @@ namespace Common
             Console.Write("GET ");
             string val = GetString(stream);
             Console.WriteLine(val);
+            // Only a file of the current folder is sent, whatever folders the name holds.
+            val = Path.GetFileName(val);
             long fileLength = 0;
             if (File.Exists(val))
             {
@@ -69,7 +71,8 @@ namespace Common
             Console.Write(length.ToString());
             Console.WriteLine(" of "+ fileName);
             
-            FileStream fs = new FileStream(fileName, FileMode.Create);
+            // The file is written to the current folder, whatever folders the name holds.
+            FileStream fs = new FileStream(Path.GetFileName(fileName), FileMode.Create);
             var buff = new byte[4096];
             int len = stream.Read(buff, 0, buff.Length);
             Console.Write("Received: ");
@@ -81,7 +84,7 @@ namespace Common
                 if (len != 0)
                 {
                     last = DateTime.Now;
-                    int sz = Math.Min(len, (int)(length - totalBytesCnt));
+                    int sz = (int)Math.Min(len, length - totalBytesCnt);
                     fs.Write(buff, 0, sz);
                     if (progressS.Length > 0)
                     {
@@ -117,7 +120,7 @@ namespace Common
         public static void PutString(string val, Stream stream)
         {
             
-            var bytes = Encoding.ASCII.GetBytes(val);
+            var bytes = Encoding.UTF8.GetBytes(val);
             PutInt(bytes.Length, stream);
             stream.Write(bytes, 0, bytes.Length);
         }
@@ -126,8 +129,8 @@ namespace Common
         {
             var len = GetInt(stream);
             var bytes = new byte[len];
-            stream.Read(bytes, 0, bytes.Length);
-            return Encoding.ASCII.GetString(bytes);
+            ReadAll(stream, bytes);
+            return Encoding.UTF8.GetString(bytes);
         }
 
         public static void PutNull(Stream stream)
@@ -154,15 +157,22 @@ namespace Common
             var n = stream.ReadByte();
             if (n <= 0) return n;
             var bytes = new byte[n];
-            stream.Read(bytes, 0, bytes.Length);
+            ReadAll(stream, bytes);
             return BitConverter.ToInt64(bytes, 0);
         }
 
         public static int GetInt(Stream stream)
         {
             var bytes = new byte[stream.ReadByte()];
-            stream.Read(bytes, 0, bytes.Length);
+            ReadAll(stream, bytes);
             return BitConverter.ToInt32(bytes, 0);
+        }
+
+        // A network stream may hand the bytes on in parts: reads until bytes is full or the stream ends.
+        static void ReadAll(Stream stream, byte[] bytes)
+        {
+            for (int n = 0, got = 1; n < bytes.Length && got > 0; n += got)
+                got = stream.Read(bytes, n, bytes.Length - n);
         }
 
         public static void PutBytes(Stream s, byte[] bb)
