@@ -129,7 +129,7 @@ public class DateFieldTable
     public class GetItemsArgs : EventArgs
     {
         public string Member = ""; // e.g. "keywords"
-        public List<object> Items; // full set of possible choices
+        public List<object> Items = new List<object>(); // full set of possible choices
     }
 
     public delegate void GetItemsEvent(object sender, GetItemsArgs e);
@@ -343,6 +343,7 @@ public class DateFieldTable
                     if (!args2.Cancel)
                         FillDateButton(args2.NewValue, b);
                 }
+                dlg.Dispose();
             }
         }
     }
@@ -420,11 +421,16 @@ public class DateFieldTable
         }
     }
 
+    // Set while FillMembers fills the controls, so that their change events report nothing.
+    private bool filling_ = false;
+
     /// <summary>
     /// Fill table with member info via GetValueMember event
     /// </summary>
     public bool FillMembers(string startWith)
     {
+        bool ok = true;
+        filling_ = true;
         // pass through all controls
         foreach (Control c in controls_)
         {
@@ -457,7 +463,8 @@ public class DateFieldTable
 
                                     GetIdListArgs args2 = new GetIdListArgs();
                                     args2.Member = format.Member;
-                                    GetIdListMember(this, args2);
+                                    if (GetIdListMember != null)
+                                        GetIdListMember(this, args2);
                                     FillCheckedListBox(args2.Value, ch);
 
                                     break;
@@ -519,7 +526,7 @@ public class DateFieldTable
                                     args1.Member = format.Member;
                                     if (GetItemsMember != null)
                                         GetItemsMember(this, args1);
-                                    if (args1.Items.Count == 0 || args1.Items[0] != (object)"")
+                                    if (args1.Items.Count == 0 || !"".Equals(args1.Items[0]))
                                         args1.Items.Insert(0, "");
                                     co.DataSource = args1.Items;
 
@@ -604,7 +611,7 @@ public class DateFieldTable
                                     else if (args.Value.GetType() == typeof(int))
                                         cb.Checked = Convert.ToInt32(args.Value) == 1;
                                     else
-                                        cb.Checked = args.Value == (object)1;
+                                        cb.Checked = Convert.ToInt64(args.Value) == 1;
                                     break;
                                 }
                         }
@@ -612,10 +619,12 @@ public class DateFieldTable
                 }
                 catch (Exception)
                 {
+                    ok = false;
                 }
             }
         }
-        return true;
+        filling_ = false;
+        return ok;
     }
 
     #endregion
@@ -1090,7 +1099,7 @@ public class DateFieldTable
         if (ch != null)
         {
             CellLayoutFormat format = ch.Tag as CellLayoutFormat;
-            if (format != null && format.Member != null)
+            if (format != null && format.Member != null && !filling_)
             {
                 SetIdListArgs args = new SetIdListArgs();
                 args.Member = format.Member;
@@ -1234,7 +1243,7 @@ public class DateFieldTable
         if (cb != null)
         {
             CellLayoutFormat format = cb.Tag as CellLayoutFormat;
-            if (format != null && format.Member != null)
+            if (format != null && format.Member != null && !filling_)
             {
                 SetValueArgs args1 = new SetValueArgs();
                 args1.Member = format.Member;
@@ -1286,7 +1295,7 @@ public class DateFieldTable
         if (c != null)
         {
             CellLayoutFormat format = c.Tag as CellLayoutFormat;
-            if (format != null && format.Member != null)
+            if (format != null && format.Member != null && !filling_)
             {
                 SetValueArgs args1 = new SetValueArgs();
                 args1.Member = format.Member;

@@ -223,9 +223,9 @@ public class TableLayoutFormat
         foreach (RowLayoutFormat row in rows_)
         {
             // For example, rows summing to 4 and 2, with cells of colspan 1 and 1: the second
-            // row's last cell becomes colspan 3. Every shorter row must have at least one cell.
-            // Nested tables are not adjusted.
-            if (row.ColumnCount < max_num)
+            // row's last cell becomes colspan 3. A row without cells stays empty. Nested tables are
+            // not adjusted.
+            if (row.ColumnCount < max_num && row.Cells.Count > 0)
             {
                 row.Cells[row.Cells.Count - 1].ColSpan += max_num - row.ColumnCount;
             }

@@ -151,7 +151,8 @@ public class DateFieldTableTests
 			Assert.True(t.Make(Format(), panel, TestDb.Open()));
 			form.Show();
 			Assert.True(t.FillMembers());
-			changes.Clear();
+			Assert.Empty(changes);
+			Assert.Equal(0, updated);
 
 			Func<string, Control> m = member => t.MemberIndex[member];
 			CheckMadeAndFilled(m, t.get, new[] { "lang", "color" }.SelectMany(c => ((ComboBox)m(c)).Items.Cast<DataModel.DictItem>().Select(i => i.Name)));
@@ -164,7 +165,7 @@ public class DateFieldTableTests
 			Raise(m("open"), "OnClick", EventArgs.Empty);
 			t.CaptureText((TextBox)m("notes"));
 			Assert.Equal(new[] { "click open", "open=Q", "notes=n" }, changes);
-			Assert.True(updated > 20);
+			Assert.Equal(20, updated);
 
 			t.MakeReadonly(new[] { "name", "kind" }, true);
 			Assert.True(((TextBox)m("name")).ReadOnly);
@@ -215,7 +216,7 @@ public class DateFieldTableTests
 			Assert.True(t.Make(Format(), panel, TestDb.Open()));
 			form.Show();
 			Assert.True(t.FillMembers());
-			changes.Clear();
+			Assert.Empty(changes);
 
 			List<Control> all = t.GetControls("");
 			Func<string, Control> m = member => Find(all, member);

@@ -169,6 +169,8 @@ public class StorageTests
 		Assert.Equal(new DataItem[] { s1, s9 }, m.GetItems(typeof(Setting)));
 		Assert.Equal(new DataItem[] { s9, s1 }, DataItemMultiStorage.Sort(new List<DataItem> { s1, s9 }, true));
 		Assert.Equal(new DataItem[] { s1, s9 }, DataItemMultiStorage.Sort(new List<DataItem> { s9, s1 }));
+		Setting s1Too = new Setting(1);
+		Assert.Equal(new DataItem[] { s1, s1Too, s9 }, DataItemMultiStorage.Sort(new List<DataItem> { s1, s9, s1Too }));
 		m.AddType(new DataItemDescription { Type = typeof(Setting) });
 		Assert.Equal(typeof(Setting), m.Type(typeof(Setting)).Type);
 		Assert.Null(m.Type(typeof(Status)));
@@ -298,6 +300,10 @@ public class StorageTests
 		Assert.False(new TableLayoutFormat().Load(Path.Combine(Path.GetTempPath(), "missing.xml")));
 		Assert.Throws<FormatException>(() => new TableLayoutFormat().Load(LayoutFile("<table><tr version='x'/></table>")));
 		Assert.Throws<FormatException>(() => new TableLayoutFormat().Load(LayoutFile("<table><tr><td width='wide'/></tr></table>")));
+		TableLayoutFormat empty = new TableLayoutFormat();
+		Assert.True(empty.Load(LayoutFile("<table><tr></tr><tr><td/><td/></tr></table>")));
+		empty.AdjustColumnCount();
+		Assert.Equal(new[] { 0, 2 }, empty.Rows.Select(r => r.ColumnCount));
 	}
 
 	[Fact]
@@ -312,6 +318,10 @@ public class StorageTests
 		Assert.True(spans.Load(LayoutFile("<table><tr><td/><td/><td/><td/></tr><tr><td colspan='2'/><td/></tr></table>")));
 		spans.AdjustColumnCount();
 		Assert.Equal(new[] { 2, 2 }, spans.Rows[1].Cells.Select(c => c.ColSpan));
+		CMN.TableLayoutFormat empty = new CMN.TableLayoutFormat();
+		Assert.True(empty.Load(LayoutFile("<table><tr></tr><tr><td/><td/></tr></table>")));
+		empty.AdjustColumnCount();
+		Assert.Equal(new[] { 0, 2 }, empty.Rows.Select(r => r.ColumnCount));
 		Assert.Null(f.GetCell("none"));
 		Assert.False(f.Load(Path.Combine(Path.GetTempPath(), "missing.xml")));
 	}

@@ -43,7 +43,7 @@ namespace CMN {
 		}
 		public class GetItemsArgs : EventArgs
 		{
-			public List<Object> Items;
+			public List<Object> Items = new List<Object>();
 			public string Member = "";
 		}
 		public class GetValueArgs : EventArgs
@@ -187,6 +187,7 @@ namespace CMN {
 							FillDateButton(so.NewValue, b);
 						}
 					}
+					d.Dispose();
 				}
 			}
 		}
@@ -232,8 +233,11 @@ namespace CMN {
 		{
 			return FillMembers("");
 		}
+		// Set while FillMembers fills the controls, so that their change events report nothing.
+		bool filling_ = false;
 		public bool FillMembers(string startWith) {
 			try {
+				filling_ = true;
 				foreach (Control c in controls_) {
 					CellLayoutFormat cell = c.Tag as CellLayoutFormat;
 					if (cell != null && cell.Member.Length > 0) {
@@ -257,13 +261,17 @@ namespace CMN {
 
 							GetIdListArgs gg = new GetIdListArgs();
 							gg.Member = cell.Member;
-							GetIdListMember(this, gg);
+							if (GetIdListMember != null) {
+								GetIdListMember(this, gg);
+							}
 							FillCheckedListBox(gg.Value, clb);
 						}
 						else if (cell.Type == "listbox") {
 							GetValueArgs go = new DateFieldTable.GetValueArgs();
 							go.Member = cell.Member;
-							GetValueMember(this, go);
+							if (GetValueMember != null) {
+								GetValueMember(this, go);
+							}
 							ListBox lb = c as ListBox;
 							FillListBox(go.Value, lb);
 						}
@@ -278,14 +286,18 @@ namespace CMN {
 						else if (cell.Type == "charbutton") {
 							GetValueArgs go = new DateFieldTable.GetValueArgs();
 							go.Member = cell.Member;
-							GetValueMember(this, go);
+							if (GetValueMember != null) {
+								GetValueMember(this, go);
+							}
 							(c as Button).Text = (go.Value==null) ? " ": (string)go.Value;
 
 						}
 						else if (cell.Type == "button") {
 							GetValueArgs go = new GetValueArgs();
 							go.Member = cell.Member;
-							GetValueMember(this, go);
+							if (GetValueMember != null) {
+								GetValueMember(this, go);
+							}
 							Button b = c as Button;
 							FillButtonText(go.Value, b);
 						}
@@ -296,7 +308,7 @@ namespace CMN {
 							if (GetItemsMember != null) {
 								GetItemsMember(this, g);
 							}
-							if (g.Items.Count == 0 || g.Items[0] != (object)"") {
+							if (g.Items.Count == 0 || !"".Equals(g.Items[0])) {
 								g.Items.Insert(0, "");
 							}
 							t.DataSource = g.Items;
@@ -378,7 +390,7 @@ namespace CMN {
 								t.Checked = ((int)go.Value) == 1;
 							}
 							else {
-								t.Checked = go.Value == (object)1;
+								t.Checked = Convert.ToInt64(go.Value) == 1;
 							}
 						}
 					}
@@ -386,6 +398,9 @@ namespace CMN {
 				return true;
 			}
 			catch (Exception) {
+			}
+			finally {
+				filling_ = false;
 			}
 			return false;
 		}
@@ -698,7 +713,7 @@ namespace CMN {
 			CheckedListBox c = sender as CheckedListBox;
 			if (c != null) {
 				CellLayoutFormat cell = c.Tag as CellLayoutFormat;
-				if (cell != null && cell.Member != null) {
+				if (cell != null && cell.Member != null && !filling_) {
 
 					SetIdListArgs so = new SetIdListArgs();
 					so.Member = cell.Member;
@@ -808,7 +823,7 @@ namespace CMN {
 			CheckBox cb = sender as CheckBox;
 			if (cb != null) {
 				CellLayoutFormat cell = cb.Tag as CellLayoutFormat;
-				if (cell != null && cell.Member != null) {
+				if (cell != null && cell.Member != null && !filling_) {
 					SetValueArgs so = new SetValueArgs();
 					so.Member = cell.Member;
 					so.NewValue = cb.Checked ? (uint)1 : 0;
@@ -825,7 +840,7 @@ namespace CMN {
 			RadioButton cb = sender as RadioButton;
 			if (cb != null) {
 				CellLayoutFormat cell = cb.Tag as CellLayoutFormat;
-				if (cell != null && cell.Member != null && cb.Checked) {
+				if (cell != null && cell.Member != null && cb.Checked && !filling_) {
 					string tar = cell.Member;
 					uint val = 1;
 					if (tar.Contains(":")) {
@@ -849,7 +864,7 @@ namespace CMN {
 			ComboBox cb = sender as ComboBox;
 			if (cb != null) {
 				CellLayoutFormat cell = cb.Tag as CellLayoutFormat;
-				if (cell != null && cell.Member != null) {
+				if (cell != null && cell.Member != null && !filling_) {
 					SetValueArgs so = new SetValueArgs();
 					so.Member = cell.Member;
 					so.NewValue = DictItem.IdOf(cb.SelectedIndex, cb);

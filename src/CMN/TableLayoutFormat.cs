@@ -88,7 +88,7 @@ namespace CMN
             foreach (RowLayoutFormat row in rows_)
                 n = n < row.ColumnCount ? row.ColumnCount : n;
             foreach (RowLayoutFormat row in rows_)
-                if (row.ColumnCount < n)
+                if (row.ColumnCount < n && row.Cells.Count > 0)
                     row.Cells[row.Cells.Count - 1].ColSpan += n - row.ColumnCount;
         }
     }

@@ -99,9 +99,10 @@ namespace UI
 		{
 			if (Format != null)
 			{
+				IDataReader rdr = null;
 				try
 				{
-                    IDataReader rdr = DB.QueryCommand(LoadQuery(Format), conn_).ExecuteReader();
+                    rdr = DB.QueryCommand(LoadQuery(Format), conn_).ExecuteReader();
 					MakeColumns(rdr, Format);
 					while (rdr.Read())
 					{
@@ -125,6 +126,8 @@ namespace UI
 				}
 				catch (Exception e)
 				{
+					if (rdr != null)
+						rdr.Close();
 					MessageBox.Show(e.Message);
 				}
 			}

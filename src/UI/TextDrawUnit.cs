@@ -64,24 +64,26 @@ namespace UI
                 float x = rects[i].X + (rects[i].Width - s.Width) / 2;
 
                 g.DrawString(txt, f, pf.Brush, new RectangleF(x, y, s.Width, s.Height));
+                pb.Dispose();
+                pf.Dispose();
 
                 // A thin gray divider sits on the left edge of every segment except the first.
                 if (i > 0)
-                    g.DrawLine(new Pen(Brushes.Gray, 0.01f), rects[i].X, rects[i].Y, rects[i].X, rects[i].Bottom);
+                    using (Pen p = new Pen(Brushes.Gray, 0.01f)) g.DrawLine(p, rects[i].X, rects[i].Y, rects[i].X, rects[i].Bottom);
 
                 if (units[i].LeftBorder != null)
                 {
-                    g.DrawLine(new Pen(units[i].LeftBorder.Color, units[i].LeftBorder.Width)
+                    using (Pen p = new Pen(units[i].LeftBorder.Color, units[i].LeftBorder.Width)) g.DrawLine(p
                         , rects[i].X + units[i].LeftBorder.Width / 2f, rects[i].Y, rects[i].X + units[i].LeftBorder.Width / 2f, rects[i].Bottom);
                 }
                 if (units[i].RightBorder != null)
                 {
-                    g.DrawLine(new Pen(units[i].RightBorder.Color, units[i].RightBorder.Width)
+                    using (Pen p = new Pen(units[i].RightBorder.Color, units[i].RightBorder.Width)) g.DrawLine(p
                         , rects[i].Right - units[i].RightBorder.Width / 2f, rects[i].Y, rects[i].Right - units[i].RightBorder.Width / 2f, rects[i].Bottom);
                 }
                 if (units[i].Border != null)
                 {
-                    g.DrawRectangle(new Pen(units[i].Border.Color, units[i].Border.Width)
+                    using (Pen p = new Pen(units[i].Border.Color, units[i].Border.Width)) g.DrawRectangle(p
                         , rects[i].X + units[i].Border.Width / 2f, rects[i].Y + units[i].Border.Width / 2f, rects[i].Width - units[i].Border.Width, rects[i].Height - units[i].Border.Width);
                 }
 
@@ -91,7 +93,7 @@ namespace UI
             // the selection background painted earlier.
             if (selected)
             {
-                g.DrawRectangle(new Pen(SystemColors.Highlight, 3.0f), e.CellBounds.Left + 1, e.CellBounds.Top + 1
+                using (Pen p = new Pen(SystemColors.Highlight, 3.0f)) g.DrawRectangle(p, e.CellBounds.Left + 1, e.CellBounds.Top + 1
                     , e.CellBounds.Width - 3, e.CellBounds.Height - 3);
             }
 
