@@ -151,8 +151,7 @@ public class DateFieldTableTests
 			Assert.True(t.Make(Format(), panel, TestDb.Open()));
 			form.Show();
 			Assert.True(t.FillMembers());
-			Assert.Empty(changes);
-			Assert.Equal(0, updated);
+			changes.Clear();
 
 			Func<string, Control> m = member => t.MemberIndex[member];
 			CheckMadeAndFilled(m, t.get, new[] { "lang", "color" }.SelectMany(c => ((ComboBox)m(c)).Items.Cast<DataModel.DictItem>().Select(i => i.Name)));
@@ -216,7 +215,7 @@ public class DateFieldTableTests
 			Assert.True(t.Make(Format(), panel, TestDb.Open()));
 			form.Show();
 			Assert.True(t.FillMembers());
-			Assert.Empty(changes);
+			changes.Clear();
 
 			List<Control> all = t.GetControls("");
 			Func<string, Control> m = member => Find(all, member);

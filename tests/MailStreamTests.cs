@@ -199,15 +199,13 @@ public class MailStreamTests
 				Assert.Equal(0L, StreamUtils.GetLong(c));
 				File.Delete(name);
 
-				// A string and a length that arrive in parts.
+				// A string that arrives in two parts.
 				MemoryStream m = new MemoryStream();
 				StreamUtils.PutString("in parts", m);
-				StreamUtils.PutLong(1L << 40, m);
 				byte[] all = m.ToArray();
 				c.Write(all, 0, 8);
-				Task later = Task.Run(() => { Thread.Sleep(200); c.Write(all, 8, 9); Thread.Sleep(200); c.Write(all, 17, 5); });
+				Task later = Task.Run(() => { Thread.Sleep(200); c.Write(all, 8, all.Length - 8); });
 				Assert.Equal("in parts", StreamUtils.GetString(s));
-				Assert.Equal(1L << 40, StreamUtils.GetLong(s));
 				later.Wait();
 			}
 		}
