@@ -106,7 +106,6 @@ public class DateItemTypedStorage : Dictionary<Type, DateItemStorage>
 {
 	public List<IDateItem> ActiveOnDate(DateTime date, Type itemType)
 	{
-		DateItemStorage d = new DateItemStorage();
 		if (itemType != null && this.ContainsKey(itemType))
 			return this[itemType].ActiveOnDate(date);
 		return new List<IDateItem>();
@@ -114,7 +113,6 @@ public class DateItemTypedStorage : Dictionary<Type, DateItemStorage>
 
 	public List<IDateItem> ActiveAfterDate(DateTime date, Type itemType)
 	{
-		DateItemStorage d = new DateItemStorage();
 		if (itemType != null && this.ContainsKey(itemType))
 			return this[itemType].ActiveAfterDate(date);
 		return new List<IDateItem>();

@@ -58,10 +58,9 @@ public class PopMail
     {
         try
         {
-            string filePath = fileName;
             byte[] bytes = Convert.FromBase64String(fileContent);
 
-            FileStream fileStream = new FileStream(filePath, FileMode.CreateNew);
+            FileStream fileStream = new FileStream(fileName, FileMode.CreateNew);
 
             fileStream.Write(bytes, 0, bytes.Length);
 
@@ -226,7 +225,6 @@ public class PopMail
 
 		protected virtual void Read(StreamReader r, Answer ans)
 		{
-			List<string> response = new List<string>();
 			string line = r.ReadLine();
 			ans.Create(line);
 		}
@@ -542,8 +540,7 @@ public class PopMail
 
 		public static string FindAttr(string attr, string text, int start)
 		{
-			int start1 = start;
-			return FindAttr(attr, text, ref start1);
+			return FindAttr(attr, text, ref start);
 		}
 
 		public static string FindAttr(string attr, string text, ref int start)

@@ -848,8 +848,7 @@ public class Sql
 			object val = get(member);
 			if (val != null)
 			{
-				uint bApplying = Convert.ToUInt32(val);
-				return bApplying == 1;
+				return Convert.ToUInt32(val) == 1;
 			}
 			return false;
 		}

@@ -343,8 +343,7 @@ namespace CMN {
 								GetValueMember(this, go);
 							}
 							ComboBox t = c as ComboBox;
-							int x = DictItem.IndexOf(go.Value==null?0:Convert.ToUInt32(go.Value), t);
-							t.SelectedIndex = x;
+							t.SelectedIndex = DictItem.IndexOf(go.Value==null?0:Convert.ToUInt32(go.Value), t);
 						}
 						else if (cell.Type == "radio") {
 							GetValueArgs go = new GetValueArgs();

@@ -29,23 +29,21 @@ namespace CMN {
         public static bool UpdateItem(Sql.HistoryObject obj, IDbConnection conn, IDbTransaction tran, ref string err) {
             if (obj.GetHistoryType() == 0)
                 return true;
-            string objValue = obj.GetHistoryValue();
 
-            return UpdateItem(conn, tran, ref err, obj.GetHistoryId(), obj.GetHistoryType(), objValue, obj.GetHistoryRefValue());
+            return UpdateItem(conn, tran, ref err, obj.GetHistoryId(), obj.GetHistoryType(), obj.GetHistoryValue(), obj.GetHistoryRefValue());
         }
 
         public static bool UpdateItem(IDbConnection conn, IDbTransaction tran, ref string err, uint objectId, uint objectType, string objectValue, int refValue) {
             List<string> parts = new List<string>();
-            string objectValueTrimmed = objectValue;
 
-            for (int i = 0; i < objectValueTrimmed.Length; i += 245)
-                if (i + 245 > objectValueTrimmed.Length)
-                    parts.Add(objectValueTrimmed.Substring(i));
+            for (int i = 0; i < objectValue.Length; i += 245)
+                if (i + 245 > objectValue.Length)
+                    parts.Add(objectValue.Substring(i));
                 else
-                    parts.Add(objectValueTrimmed.Substring(i, 245));
+                    parts.Add(objectValue.Substring(i, 245));
             // An empty value is recorded too.
             if (parts.Count == 0)
-                parts.Add(objectValueTrimmed);
+                parts.Add(objectValue);
 
             bool res = false;
             for (int i = 0; i < parts.Count; i++) {

@@ -122,7 +122,6 @@ namespace Common
 
         public DataItem FirstActiveOnDate(DateTime date, Type itemType)
         {
-            DataItemStorage d = new DataItemStorage();
             if (itemType != null && ContainsKey(itemType))
                 return this[itemType].FirstActiveOnDate(date);
             return null;
@@ -130,7 +129,6 @@ namespace Common
 
         public List<DataItem> ActiveOnDate(DateTime date, Type itemType)
         {
-            DataItemStorage d = new DataItemStorage();
             if (itemType != null && ContainsKey(itemType))
                 return this[itemType].ActiveOnDate(date);
             return null;
