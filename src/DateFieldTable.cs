@@ -567,7 +567,7 @@ public class DateFieldTable
                                     if (GetValueMember != null)
                                         GetValueMember(this, args1);
                                     ComboBox co = c as ComboBox;
-                                    int index = DictItem.IndexOf(args1.Value == null ? (uint)0 : Convert.ToUInt32(args1.Value), co);
+                                    int index = DictItem.IndexOf(args1.Value == null ? 0 : Convert.ToUInt32(args1.Value), co);
                                     co.SelectedIndex = index;
                                     break;
                                 }

@@ -218,7 +218,7 @@ public class PopMail
 		public void Send(NetworkStream stream, StreamReader reader, Answer ans)
 		{
 			string cmdline = (Key + " " + String.Join(" ", Params.ToArray())).Trim() + CRLF;
-			Byte[] data = System.Text.Encoding.ASCII.GetBytes(cmdline.ToCharArray());
+			Byte[] data = Encoding.ASCII.GetBytes(cmdline);
 			stream.Write(data, 0, data.Length);
 			Read(reader, ans);
 		}
