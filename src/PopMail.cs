@@ -454,7 +454,7 @@ public class PopMail
 			if (pos_emp > 0)
 			{
 				string header = text.Substring(0, pos_emp + PopMail.CRLF.Length);
-				string mailbody = text.Substring(pos_emp + 2);
+				string mailbody = text.Substring(pos_emp + PopMail.CRLF.Length);
 				mailbody = mailbody.Trim().Trim(new char[]{'-'});
 
 				MessageId = FindHeader("Message-ID", header, 0).Trim(new char[] { '>', '<' });
