@@ -103,7 +103,7 @@ public class PopMail
 			ParseAttachments();
 		}
 
-    private string parseValue(string responseBody, string prefix, string posix, bool include1)
+    private string parseValue(string responseBody, string prefix, string postfix, bool includePrefix)
     {
 			string res;
 			string useprefix = prefix;
@@ -126,13 +126,13 @@ public class PopMail
       if (start >= 0)
       {
 				prefix = useprefix;
-        if (include1)
+        if (includePrefix)
           res = responseBody.Substring(start);
         else
           res = responseBody.Substring(start + prefix.Length);
 
-        if (!posix.Equals(""))
-          res = res.Substring(0, res.IndexOf(posix));
+        if (!postfix.Equals(""))
+          res = res.Substring(0, res.IndexOf(postfix));
 				
         return res.Trim();
       }
@@ -152,9 +152,9 @@ public class PopMail
         a.FileName = m.Groups[1].Value;
         string prefix = "Content-Disposition: attachment;" + CRLF + " filename=\"" + a.FileName + "\"";
 				a.Text = parseValue(Text, prefix, "--", true);
-				int ii=a.Text.IndexOf(CRLF + CRLF);
-				if (ii>=0)
-					a.Text=a.Text.Substring(ii + CRLF.Length * 2);
+				int bodyStart=a.Text.IndexOf(CRLF + CRLF);
+				if (bodyStart>=0)
+					a.Text=a.Text.Substring(bodyStart + CRLF.Length * 2);
         Attachments.Add(a);
       }
       
@@ -189,11 +189,11 @@ public class PopMail
 
 		protected override void Parse()
 		{
-			string[] pats = Text.Split(new char[] { ' ' });
-			if (Status == Ok && pats.Length > 2)
+			string[] parts = Text.Split(new char[] { ' ' });
+			if (Status == Ok && parts.Length > 2)
 			{
-				Count = Convert.ToInt32(pats[1]);
-				Size = Convert.ToInt32(pats[2]);
+				Count = Convert.ToInt32(parts[1]);
+				Size = Convert.ToInt32(parts[2]);
 			}
 		}
 	}
@@ -470,13 +470,13 @@ public class PopMail
 
 							ctype_boundary = FindAttr("boundary", header, ref start);
 
-							List<string> boundary= new List<string>(mailbody.Split(new string[]{ctype_boundary.TrimStart('-')}, StringSplitOptions.None));
+							List<string> parts= new List<string>(mailbody.Split(new string[]{ctype_boundary.TrimStart('-')}, StringSplitOptions.None));
 
 							List<string> content = new List<string>();
-							if (boundary.Count>0)
+							if (parts.Count>0)
 							{
-								Body = boundary[0];
-								content.AddRange(boundary.GetRange(1, boundary.Count-1));
+								Body = parts[0];
+								content.AddRange(parts.GetRange(1, parts.Count-1));
 							}
 
 							foreach (string c in content)
