@@ -35,15 +35,15 @@ public class DateFieldTable
         get { return memberIndex_; }
     }
 
-    private bool ro = false;
+    private bool readOnly_ = false;
 
     public delegate void UpdatedEventType();
     public event UpdatedEventType Updated;
 
     public bool ReadOnly
     {
-        get { return ro; }
-        set { ro = value; }
+        get { return readOnly_; }
+        set { readOnly_ = value; }
     }
 
     #endregion

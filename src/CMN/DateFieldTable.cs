@@ -78,8 +78,8 @@ namespace CMN {
         #endregion
 
         #region EVENTS
-        private bool ro = false;
-		public bool ReadOnly { get { return ro; } set { ro = value; } }
+        private bool readOnly_ = false;
+		public bool ReadOnly { get { return readOnly_; } set { readOnly_ = value; } }
 
 		public event UpdatedEventType Updated;
 
@@ -347,14 +347,14 @@ namespace CMN {
 						}
 						else if (cell.Type == "radio") {
 							GetValueArgs go = new GetValueArgs();
-							string tar = cell.Member;
-							uint val = 1;
-							if (tar.Contains(":")) {
-								val = Convert.ToUInt32(tar.Substring(tar.IndexOf(":") + 1));
-								tar = tar.Substring(0, tar.IndexOf(":"));
+							string name = cell.Member;
+							uint option = 1;
+							if (name.Contains(":")) {
+								option = Convert.ToUInt32(name.Substring(name.IndexOf(":") + 1));
+								name = name.Substring(0, name.IndexOf(":"));
 							}
 
-							go.Member = tar;
+							go.Member = name;
 							if (GetValueMember != null) {
 								GetValueMember(c, go);
 							}
@@ -366,7 +366,7 @@ namespace CMN {
 								t.Checked = (bool)go.Value;
 							}
 							else {
-								t.Checked = Convert.ToUInt32(go.Value) == val;
+								t.Checked = Convert.ToUInt32(go.Value) == option;
 							}
 						}
 						else if (cell.Type == "checkbox") {
@@ -840,16 +840,16 @@ namespace CMN {
 			if (cb != null) {
 				CellLayoutFormat cell = cb.Tag as CellLayoutFormat;
 				if (cell != null && cell.Member != null && cb.Checked && !filling_) {
-					string tar = cell.Member;
-					uint val = 1;
-					if (tar.Contains(":")) {
-						val = Convert.ToUInt32(tar.Substring(tar.IndexOf(":") + 1));
-						tar = tar.Substring(0, tar.IndexOf(":"));
+					string name = cell.Member;
+					uint option = 1;
+					if (name.Contains(":")) {
+						option = Convert.ToUInt32(name.Substring(name.IndexOf(":") + 1));
+						name = name.Substring(0, name.IndexOf(":"));
 					}
 
 					SetValueArgs so = new SetValueArgs();
-					so.Member = tar;
-					so.NewValue = cb.Checked?val:0;
+					so.Member = name;
+					so.NewValue = cb.Checked?option:0;
 					if (SetValueMember != null) {
 						SetValueMember(this, so);
 						if (Updated != null) {
