@@ -14,14 +14,14 @@ public class DBUtils
 
 	public static void AddParameter(IDbCommand cmd, string name, object value)
 	{
-		MySqlCommand mqlCmd = cmd as MySqlCommand;
-		if(mqlCmd != null)
+		MySqlCommand mySqlCmd = cmd as MySqlCommand;
+		if(mySqlCmd != null)
 		{
 			if (value != null && value.GetType() == typeof(DTime))
 			{
-				mqlCmd.Parameters.AddWithValue(name, (value as DTime).Date);
+				mySqlCmd.Parameters.AddWithValue(name, (value as DTime).Date);
 			}else
-				mqlCmd.Parameters.AddWithValue(name, value);
+				mySqlCmd.Parameters.AddWithValue(name, value);
 		}
 	}
 

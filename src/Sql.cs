@@ -124,12 +124,12 @@ public class Sql
 		// Load list with ids
 		//
 		DBObject.List_t objList = new DBObject.List_t();
-		bool result_ = DBObject.LoadList(cmd, objList);
-		foreach (DBObject insp in objList)
+		bool loaded = DBObject.LoadList(cmd, objList);
+		foreach (DBObject obj in objList)
 		{
-			result.Add(insp.getUInt(field));
+			result.Add(obj.getUInt(field));
 		}
-		return result_;
+		return loaded;
 	}
 
 	public static bool LoadDict<T>(IDbConnection conn, IDbTransaction tran, string query, Dictionary<uint, T> results, Factory<T> factory)
@@ -997,21 +997,21 @@ public class Sql
 		{
 			try
 			{
-				List<string> forInspection = new List<string>();
+				List<string> columnNames = new List<string>();
 				if (members == null || members.Length == 0)
 				{
 					int n = r.FieldCount;
 					for (int i = 0; i < n; i++)
 					{
 						string columnName = r.GetName(i);
-						forInspection.Add(columnName);
+						columnNames.Add(columnName);
 					}
 				}
 				else
 				{
-					forInspection.AddRange(members);
+					columnNames.AddRange(members);
 				}
-				foreach (string columnName in forInspection)
+				foreach (string columnName in columnNames)
 				{
 					object newVal = (r[columnName] == DBNull.Value ? null : r[columnName]);
 					if (newVal != null)

@@ -70,9 +70,9 @@ public class SqlMacros
 		{
 			if (value.GetType() == typeof(string))
 			{
-				string value_ = string.Format("{0}", value);
-				value_ = value_.Replace("\\", "\\\\").Replace("'", "\\'");
-				result = "'" + value_ + "'";
+				string text = string.Format("{0}", value);
+				text = text.Replace("\\", "\\\\").Replace("'", "\\'");
+				result = "'" + text + "'";
 			}
 			else
 				if (value.GetType() == typeof(DTime))

@@ -27,8 +27,8 @@ namespace CMN {
 
         public static int IndexOf(uint id, ComboBox cob) {
             int i = 0;
-            foreach (object otem in cob.Items) {
-                DictItem itm = otem as DictItem;
+            foreach (object obj in cob.Items) {
+                DictItem itm = obj as DictItem;
 
                 if (itm != null && itm.Id == id)
                     return i;

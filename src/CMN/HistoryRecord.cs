@@ -231,10 +231,10 @@ namespace CMN {
 
                 if (item != null) {
                     uint oid = item.ObjectId;
-                    string date = item.getString("obj_value").Replace("<=>", ": ").Replace("<;>", "\n");
+                    string value = item.getString("obj_value").Replace("<=>", ": ").Replace("<;>", "\n");
                     txt += "id: " + oid.ToString() + "\n";
 
-                    txt += date;
+                    txt += value;
                 }
                 return txt;
             }

@@ -15,11 +15,11 @@ namespace CMN
 
         public static Language Find(uint id)
         {
-            foreach (Language pm in Items)
+            foreach (Language language in Items)
             {
-                if (pm.Id == id)
+                if (language.Id == id)
                 {
-                    return pm;
+                    return language;
                 }
             }
             return null;
@@ -27,11 +27,11 @@ namespace CMN
 
         public static Language Find(string code)
         {
-            foreach (Language pm in Items)
+            foreach (Language language in Items)
             {
-                if (pm.Code == code)
+                if (language.Code == code)
                 {
-                    return pm;
+                    return language;
                 }
             }
             return null;

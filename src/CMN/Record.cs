@@ -39,8 +39,8 @@ namespace CMN
             string[] m = SplitMemberNames(member);
             if (m == null || m.Length == 1)
                 return ContainsKey(member) ? this[member] : null;
-            Utils.IRecord user = getIRecord(m[0]);
-            return user == null ? null : user.get(m[1]);
+            Utils.IRecord record = getIRecord(m[0]);
+            return record == null ? null : record.get(m[1]);
         }
         public void set(string member, object value)
         {
