@@ -3,8 +3,6 @@ using System.Linq;
 using System.Text;
 using System.IO;
 using System.Net.Sockets;
-using System.Runtime.InteropServices.ComTypes;
-using System.Security;
 using System.Threading;
 
 namespace Common
